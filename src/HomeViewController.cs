@@ -16,6 +16,7 @@ public class HomeViewController : ViewController
         /// The values are used as indexes into navigationButtons and come from
         /// OnNavigationAreaTouch, so button order must match.
         /// </summary>
+        InvalidSub = -1,
         Everything = 0,
         Interactive,
         NonInteractive

@@ -1092,10 +1092,10 @@ public class LayoutManager : Singleton<LayoutManager>
 				browserItem = BrowserItemManager.GetBrowserItemByID(browserItemIDs[i]);
 			}
 
-			if (browserItem != null && subCategory != HomeViewController.SubCategory.All)
+			if (browserItem != null && subCategory != HomeViewController.SubCategory.Everything)
 			{
 				// Items whose content type is not program, video or image are hidden by both
-				// filters and shown only under All. Cards with no browser item stay visible.
+				// filters and shown only under Everything. Cards with no browser item stay visible.
 				valid = (subCategory == HomeViewController.SubCategory.Interactive && browserItem.contentType == "program") ||
 						 (subCategory == HomeViewController.SubCategory.NonInteractive && (browserItem.contentType == "video" || browserItem.contentType == "image"));
 			}

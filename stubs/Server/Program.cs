@@ -1,0 +1,151 @@
+// Stand-in for the two servers the program names: the content server (library.example and
+// library.vendor.example) and the accounts server (accounts.example), answering proxy-form
+// requests on 127.0.0.1. Content comes from content/catalog.json and content/files; accounts
+// live in memory while it runs.
+using System.Collections.Concurrent;
+using System.Security.Cryptography;
+using System.Text.Json;
+using System.Text.Json.Nodes;
+
+var app = WebApplication.CreateBuilder(args).Build();
+var content = Path.Combine(AppContext.BaseDirectory, "content");
+var catalog = JsonNode.Parse(File.ReadAllText(Path.Combine(content, "catalog.json")))!.AsArray().Select(n => n!.AsObject()).ToList();
+
+IResult Page(IEnumerable<JsonObject> items)
+{
+    var results = new JsonArray(items.Select(i => (JsonNode)i.DeepClone()).ToArray());
+    return Results.Json(new JsonObject { ["count"] = results.Count, ["next"] = null, ["previous"] = null, ["results"] = results });
+}
+
+bool Holds(JsonObject item, string field, string q) => field switch
+{
+    "name" => item["displayName"]?.ToString().Contains(q, StringComparison.OrdinalIgnoreCase) == true,
+    "description" => item["description"]?.ToString().Contains(q, StringComparison.OrdinalIgnoreCase) == true,
+    "author" => item["creator"]?.ToString().Contains(q, StringComparison.OrdinalIgnoreCase) == true,
+    "tag" => item["tags"]?.AsArray().Any(t => t!.ToString().Contains(q, StringComparison.OrdinalIgnoreCase)) == true,
+    _ => false
+};
+
+app.MapGet("/", () => Results.Ok());
+app.MapGet("/active-items/", () => Page(catalog.Where(i => (bool)i["active"]!)));
+app.MapGet("/search/", (string? q, string? field) =>
+    Page(catalog.Where(i => (bool)i["active"]! && (field ?? "").Split(',').Any(f => Holds(i, f, q ?? "")))));
+app.MapGet("/browserItem/{id}", (string id) =>
+    catalog.FirstOrDefault(i => (string?)i["id"] == id) is { } item ? Results.Json(item) : Results.NotFound());
+app.MapMethods("/files/{name}", new[] { "GET", "HEAD" }, async (HttpContext ctx, string name) =>
+{
+    var path = Path.Combine(content, "files", Path.GetFileName(name));
+    if (!File.Exists(path)) { ctx.Response.StatusCode = 404; return; }
+    var bytes = await File.ReadAllBytesAsync(path);
+    ctx.Response.ContentLength = bytes.Length;
+    ctx.Response.Headers.ETag = "\"" + Convert.ToHexStringLower(MD5.HashData(bytes)) + "\"";
+    if (HttpMethods.IsGet(ctx.Request.Method)) await ctx.Response.Body.WriteAsync(bytes);
+});
+
+// Accounts: a csrftoken from token/ must come back as X-CSRFToken with the matching cookie, and
+// the calls that carry the session need a live sessionid.
+var tokens = new ConcurrentDictionary<string, bool>();
+var sessions = new ConcurrentDictionary<string, string>();
+var users = new ConcurrentDictionary<string, User>();
+IResult Status(string status) => Results.Json(new { status });
+
+string? Cookie(HttpRequest request, string name) =>
+    (request.Headers.Cookie.ToString()).Split(';').Select(c => c.Trim().Split('=', 2))
+        .FirstOrDefault(c => c.Length == 2 && c[0] == name)?[1];
+
+User? SessionUser(HttpRequest request) =>
+    Cookie(request, "sessionid") is { } id && sessions.TryGetValue(id, out var name) && users.TryGetValue(name, out var user) ? user : null;
+
+var accounts = app.MapGroup("/accounts").AddEndpointFilter(async (ctx, next) =>
+{
+    var request = ctx.HttpContext.Request;
+    if (request.Path.Value!.EndsWith("/token/")) return await next(ctx);
+    var token = request.Headers["X-CSRFToken"].ToString();
+    if (token == "" || token != Cookie(request, "csrftoken") || !tokens.ContainsKey(token)) return Results.StatusCode(403);
+    var open = new[] { "/register/", "/login/", "/reset_passwd/" };
+    if (!open.Any(p => request.Path.Value!.EndsWith(p)) && SessionUser(request) == null) return Results.StatusCode(403);
+    return await next(ctx);
+});
+
+accounts.MapGet("/token/", (HttpResponse response) =>
+{
+    var token = Convert.ToHexStringLower(RandomNumberGenerator.GetBytes(16));
+    tokens[token] = true;
+    response.Headers.Append("Set-Cookie", "csrftoken=" + token + "; Path=/");
+    return Status("success");
+});
+accounts.MapPost("/register/", async (HttpRequest request) =>
+{
+    var form = await request.ReadFormAsync();
+    string name = form["username"]!, email = form["email"]!;
+    if (users.ContainsKey(name)) return Status("duplicate_username");
+    if (users.Values.Any(u => u.Email == email)) return Status("duplicate_email");
+    users[name] = new User { Name = name, Password = form["password"]!, Email = email, DisplayName = form["display_name"].ToString() };
+    return Status("success");
+});
+accounts.MapPost("/login/", async (HttpRequest request, HttpResponse response) =>
+{
+    var form = await request.ReadFormAsync();
+    if (!users.TryGetValue(form["username"].ToString(), out var user) || user.Password != form["password"]) return Status("invalid_credentials");
+    var session = Convert.ToHexStringLower(RandomNumberGenerator.GetBytes(16));
+    sessions[session] = user.Name;
+    response.Headers.Append("Set-Cookie", "sessionid=" + session + "; HttpOnly; Path=/");
+    return Status("success");
+});
+accounts.MapPost("/logout/", (HttpRequest request) =>
+{
+    sessions.TryRemove(Cookie(request, "sessionid")!, out _);
+    return Status("success");
+});
+accounts.MapGet("/profile/", (HttpRequest request) =>
+{
+    var user = SessionUser(request)!;
+    return Results.Json(new { display_name = user.DisplayName, email = user.Email, bio = user.Bio, profile_pic = user.PicName == null ? "" : "/media/" + user.PicName });
+});
+accounts.MapPost("/profile/", async (HttpRequest request) =>
+{
+    var user = SessionUser(request)!;
+    var form = await request.ReadFormAsync();
+    if (form.ContainsKey("display_name")) user.DisplayName = form["display_name"]!;
+    if (form.ContainsKey("email")) user.Email = form["email"]!;
+    if (form.ContainsKey("bio")) user.Bio = form["bio"]!;
+    if (form.Files["profile_pic"] is { } file)
+    {
+        using var stream = new MemoryStream();
+        await file.CopyToAsync(stream);
+        user.Pic = stream.ToArray();
+        user.PicName = file.FileName;
+    }
+    return Status("success");
+});
+accounts.MapGet("/profile_pic/", (HttpRequest request) =>
+    SessionUser(request)!.Pic is { } pic ? Results.Bytes(pic, "image/png") : Results.NotFound());
+accounts.MapPost("/reset_passwd/", async (HttpRequest request) =>
+{
+    var form = await request.ReadFormAsync();
+    return users.Values.Any(u => u.Email == form["email"]) ? Status("success") : Status("invalid_credentials");
+});
+accounts.MapPost("/change_passwd/", async (HttpRequest request) =>
+{
+    var user = SessionUser(request)!;
+    var form = await request.ReadFormAsync();
+    if (user.Password != form["old_password"]) return Status("invalid_credentials");
+    user.Password = form["new_password"]!;
+    return Status("success");
+});
+accounts.MapDelete("/delete/", (HttpRequest request) =>
+{
+    var user = SessionUser(request)!;
+    users.TryRemove(user.Name, out _);
+    foreach (var s in sessions.Where(s => s.Value == user.Name)) sessions.TryRemove(s.Key, out _);
+    return Status("success");
+});
+
+app.Run();
+
+class User
+{
+    public string Name = "", Password = "", Email = "", DisplayName = "", Bio = "";
+    public byte[]? Pic;
+    public string? PicName;
+}
