@@ -132,7 +132,7 @@ public static class Startup
 		card.progressBarImage = Child("Progress", t).AddComponent<Image>();
 		card.progressBarImage.type = Image.Type.Filled;
 		card.progressBarImage.gameObject.SetActive(false);
-		card.bookmarkButton = MakeButton(t, "Bookmark", null, "");
+		card.bookmarkButton = MakeButton(t, "Bookmark", null);
 		card.bookmarkActiveRootObject = Label(card.bookmarkButton.transform, "Bookmarked", "In my collection").gameObject;
 		card.bookmarkInactiveRootObject = Label(card.bookmarkButton.transform, "NotBookmarked", "Not in my collection").gameObject;
 		if (details)
@@ -299,7 +299,7 @@ public static class Startup
 
 	static Transform State(AccountsViewController accounts, Transform parent, AccountsViewController.State state)
 	{
-		var container = Child(state.ToString(), parent);
+		var container = Child(state + "Panel", parent);
 		accounts.stateContainerRootObjects[(int)state] = container;
 		return container.transform;
 	}

@@ -26,7 +26,7 @@ bool Holds(JsonObject item, string field, string q) => field switch
     _ => false
 };
 
-app.MapGet("/", () => Results.Ok());
+app.MapMethods("/", new[] { "GET", "HEAD" }, () => Results.Ok());
 app.MapGet("/active-items/", () => Page(catalog.Where(i => (bool)i["active"]!)));
 app.MapGet("/search/", (string? q, string? field) =>
     Page(catalog.Where(i => (bool)i["active"]! && (field ?? "").Split(',').Any(f => Holds(i, f, q ?? "")))));
