@@ -328,14 +328,11 @@ public static class Startup
 	}
 
 	/// <summary>
-	/// Every root wakes in the order it was made, as the scene's objects would.
+	/// The scene loads: all its roots are active, then each wakes in the order it was made.
 	/// </summary>
 	static void Activate()
 	{
-		foreach (var root in roots.Where(root => root.name != "Prefabs"))
-		{
-			root.SetActive(true);
-		}
+		Player.Load(roots.Where(root => root.name != "Prefabs"));
 		roots.Clear();
 	}
 

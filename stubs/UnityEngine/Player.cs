@@ -95,6 +95,14 @@ namespace UnityEngine
             }
         }
 
+        /// <summary>Loads a scene: every root is active before the first Awake runs, in the roots' order.</summary>
+        public static void Load(IEnumerable<GameObject> sceneRoots)
+        {
+            var list = sceneRoots.ToList();
+            foreach (var go in list) go.active = true;
+            foreach (var go in list) ActivationChanged(go, false);
+        }
+
         /// <summary>Hands the next typed line to consumer instead of treating it as a command.</summary>
         public static void TakeNextLine(Action<string> consumer) { lineConsumer = consumer; }
 
@@ -217,6 +225,7 @@ namespace UnityEngine
                     case Button b: sb.Append(b.interactable ? " [button]" : " [button disabled]"); break;
                     case Image i when i.type == Image.Type.Filled: sb.Append(" fill ").Append(i.fillAmount.ToString("0.00", CultureInfo.InvariantCulture)); break;
                     case RawImage r when r.texture != null: sb.Append(" image ").Append(r.texture.width).Append('x').Append(r.texture.height); break;
+                    case ScrollRect s when s.content != null && s.content.anchoredPosition.y != 0: sb.Append(" scrolled ").Append(s.content.anchoredPosition.y.ToString("0", CultureInfo.InvariantCulture)); break;
                     case CanvasGroup g when g.alpha < 1: sb.Append(" alpha ").Append(g.alpha.ToString("0.00", CultureInfo.InvariantCulture)); break;
                 }
             }
