@@ -156,7 +156,7 @@ public class JobTests
         {
             var screen = run.ShowUntil(TinyCube);
             run.Click(screen, "Action", TinyCube);
-            screen = run.ShowUntil(s => s.Contains("Action \"Play\"") && !s.Contains("Progress"));
+            screen = run.ShowUntil(s => ProgramRun.Line(s, "Action", TinyCube).Contains("\"Play\""));
             var app = Path.Combine(run.DataPath, "Looking Glass Apps", "1", "tinycube", "Tiny Cube.app");
             Assert.True(File.Exists(Path.Combine(run.DataPath, "Looking Glass Apps", "1", "tinycube.zip")));
             Assert.Equal(UnixFileMode.UserExecute, File.GetUnixFileMode(Path.Combine(app, "Contents", "MacOS", "Tiny Cube")) & UnixFileMode.UserExecute);
@@ -172,7 +172,7 @@ public class JobTests
         {
             var screen = run.ShowUntil(TinyCube);
             run.Click(screen, "Action", TinyCube);
-            screen = run.ShowUntil(s => s.Contains("Action \"Play\""));
+            screen = run.ShowUntil(s => ProgramRun.Line(s, "Action", TinyCube).Contains("\"Play\""));
             run.Click(screen, "Details", TinyCube);
             screen = run.ShowUntil("Uninstall \"Uninstall\" [button]");
             run.Click(screen, "Uninstall");
@@ -195,7 +195,7 @@ public class JobTests
         {
             var screen = run.ShowUntil(TinyCube);
             run.Click(screen, "Action", TinyCube);
-            screen = run.ShowUntil(s => s.Contains("Action \"Play\"") && !s.Contains("Progress"));
+            screen = run.ShowUntil(s => ProgramRun.Line(s, "Action", TinyCube).Contains("\"Play\""));
             run.Click(screen, "Action", TinyCube);
             run.WaitFor("Launch: " + Path.Combine(run.DataPath, "Looking Glass Apps", "1", "tinycube", "Tiny Cube.app"), 15, 0);
             run.WaitFor("Win32Exception", 15, 0);

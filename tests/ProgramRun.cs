@@ -84,8 +84,14 @@ sealed class ProgramRun : IDisposable
     /// <summary>The number of the object named name, inside the object whose line holds within.</summary>
     public static int Number(string screen, string name, string within = null)
     {
+        return int.Parse(Regex.Match(Line(screen, name, within), @"\d+").Value);
+    }
+
+    /// <summary>The line of the object named name, inside the object whose line holds within.</summary>
+    public static string Line(string screen, string name, string within = null)
+    {
         var rows = screen.Split('\n').Select(l => Regex.Match(l, @"^( *)(\d+)\. (\S+)")).Where(m => m.Success)
-            .Select(m => (indent: m.Groups[1].Length, number: int.Parse(m.Groups[2].Value), name: m.Groups[3].Value, line: m.Value)).ToList();
+            .Select(m => (indent: m.Groups[1].Length, name: m.Groups[3].Value)).ToList();
         var lineTexts = screen.Split('\n').Where(l => Regex.IsMatch(l, @"^ *\d+\. ")).ToList();
         int first = 0, last = rows.Count;
         if (within != null)
@@ -97,9 +103,9 @@ sealed class ProgramRun : IDisposable
             last = first + 1;
             while (last < rows.Count && rows[last].indent > rows[first].indent) last++;
         }
-        var found = rows.Skip(first).Take(last - first).Where(r => r.name == name).ToList();
-        if (found.Count == 0) throw new Exception("no " + name + " in:\n" + screen);
-        return found[0].number;
+        for (int i = first; i < last; i++)
+            if (rows[i].name == name) return lineTexts[i];
+        throw new Exception("no " + name + " in:\n" + screen);
     }
 
     public void Click(string screen, string name, string within = null) { Send("click " + Number(screen, name, within)); }
