@@ -96,14 +96,13 @@ public class ViewManager : Singleton<ViewManager>
 	}
 
 	/// <summary>
-	/// Hidden at once, destroyed at the end of the frame.
+	/// Destroyed at once, so a closed view hears no more events.
 	/// </summary>
 	void Close(GameObject view)
 	{
 		if (view != null)
 		{
-			view.SetActive(false);
-			Destroy(view);
+			DestroyImmediate(view);
 		}
 	}
 

@@ -54,6 +54,7 @@ public class JobTests
     {
         using (var run = new ProgramRun())
         {
+            run.ShowUntil("DataPrivacy(Clone)");
             run.Send("click OK");
             var screen = run.ShowUntil(s => s.Contains(TinyCube) && !s.Contains("DataPrivacy"));
             run.Click(screen, "Interactive");
@@ -141,9 +142,7 @@ public class JobTests
         }
         using (var run = new ProgramRun(data))
         {
-            var screen = run.ShowUntil(TinyCube);
-            run.Click(screen, "Details", TinyCube);
-            screen = run.ShowUntil("Info(Clone)");
+            var screen = run.OpenDetails(TinyCube);
             Assert.Contains("HideSettingsNextTime \"HideSettingsNextTime\" [toggle on]", screen);
             Assert.DoesNotContain("Monitor", screen);
         }
@@ -344,10 +343,8 @@ public class JobTests
         File.WriteAllText(calibration, "{\"screenW\": {\"value\": 1536}, \"screenH\": {\"value\": 2048}}");
         using (var run = new ProgramRun(data, "DISPLAY_CALIBRATION", calibration, "http_proxy", "http://127.0.0.1:9"))
         {
-            var screen = run.ShowUntil(TinyCube);
-            Assert.DoesNotContain("Message", screen);
-            run.Click(screen, "Details", TinyCube);
-            screen = run.ShowUntil("Info(Clone)");
+            Assert.DoesNotContain("Message", run.ShowUntil(TinyCube));
+            var screen = run.OpenDetails(TinyCube);
             Assert.Contains("1536 x 2048", screen);
             Assert.Contains("Update \"Update\" [button disabled]", screen);
         }

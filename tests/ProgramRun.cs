@@ -73,7 +73,7 @@ sealed class ProgramRun : IDisposable
         string screen;
         while (!done(screen = Show()))
         {
-            if (DateTime.Now > until) throw new Exception("the screen never got there:\n" + screen);
+            if (DateTime.Now > until) throw new Exception("the screen never got there:\n" + screen + "\nafter:\n" + Output);
             Thread.Sleep(100);
         }
         return screen;
@@ -109,6 +109,17 @@ sealed class ProgramRun : IDisposable
     }
 
     public void Click(string screen, string name, string within = null) { Send("click " + Number(screen, name, within)); }
+
+    /// <summary>Opens an item's details; the grid may be laid out again when served data follows the cached.</summary>
+    public string OpenDetails(string within)
+    {
+        for (int i = 0; ; i++)
+        {
+            Click(ShowUntil(within), "Details", within);
+            try { return ShowUntil("Info(Clone)", 3); }
+            catch (Exception) when (i < 4) { }
+        }
+    }
 
     public string Quit()
     {

@@ -75,6 +75,7 @@ namespace UnityEngine.Networking
 
     public class UnityWebRequest : IDisposable
     {
+        static readonly List<UnityWebRequest> running = new List<UnityWebRequest>();
         static readonly HttpClient client = new HttpClient(new SocketsHttpHandler { UseCookies = false }) { Timeout = Timeout.InfiniteTimeSpan };
 
         public string url;
@@ -85,7 +86,8 @@ namespace UnityEngine.Networking
         readonly Dictionary<string, string> responseHeaders = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
         readonly CancellationTokenSource cancel = new CancellationTokenSource();
         long received, expected = -1;
-        volatile bool done;
+        volatile bool finished;
+        bool done;
 
         public UnityWebRequest(string url, string method)
         {
@@ -127,8 +129,19 @@ namespace UnityEngine.Networking
             lock (responseHeaders) return responseHeaders.TryGetValue(name, out var value) ? value : null;
         }
 
+        /// <summary>As in the engine, a request is seen done only from the next frame on.</summary>
+        internal static void Publish()
+        {
+            lock (running)
+            {
+                foreach (var request in running.Where(r => r.finished).ToList()) request.done = true;
+                running.RemoveAll(r => r.done);
+            }
+        }
+
         public UnityWebRequestAsyncOperation SendWebRequest()
         {
+            lock (running) running.Add(this);
             Task.Run(Send);
             return new UnityWebRequestAsyncOperation { request = this };
         }
@@ -173,7 +186,7 @@ namespace UnityEngine.Networking
                 isNetworkError = true;
                 error = e.InnerException?.Message ?? e.Message;
             }
-            done = true;
+            finished = true;
         }
 
         public void Abort()

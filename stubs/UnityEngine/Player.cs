@@ -24,7 +24,7 @@ namespace UnityEngine
         static Action<string> lineConsumer;
         static float waitUntil;
         static List<GameObject> shown = new List<GameObject>();
-        static bool quitRequested, focusSent;
+        static bool quitRequested, focusSent, typedInput;
 
         /// <summary>True once Application.Quit has been carried out.</summary>
         public static bool HasQuit { get; private set; }
@@ -44,14 +44,10 @@ namespace UnityEngine
                 }) { IsBackground = true };
                 reader.Start();
             }
+            typedInput = readInput;
             while (!HasQuit)
             {
                 var begin = Time.realtimeSinceStartup;
-                if (readInput && Time.realtimeSinceStartup >= waitUntil)
-                {
-                    if (typed.TryDequeue(out var line)) Command(line);
-                    else if (endOfInput) Application.Quit();
-                }
                 Frame();
                 var rest = 1f / 60f - (Time.realtimeSinceStartup - begin);
                 if (rest > 0) Thread.Sleep((int)(rest * 1000));
@@ -63,6 +59,7 @@ namespace UnityEngine
         {
             HasQuit = false;
             Time.NextFrame();
+            Networking.UnityWebRequest.Publish();
             if (!focusSent)
             {
                 focusSent = true;
@@ -72,6 +69,12 @@ namespace UnityEngine
             {
                 mb.started = true;
                 if (Call(mb, "Start") is IEnumerator routine) mb.StartCoroutine(routine);
+            }
+            // Typed input arrives with the Update phase, as the engine's input events do.
+            if (typedInput && Time.realtimeSinceStartup >= waitUntil)
+            {
+                if (typed.TryDequeue(out var line)) Command(line);
+                else if (endOfInput) Application.Quit();
             }
             foreach (var mb in Behaviours().Where(b => b.enabled && b.started)) Call(mb, "Update");
             foreach (var c in coroutines.ToArray())
@@ -252,6 +255,7 @@ namespace UnityEngine
         /// <summary>Calls a lifecycle method found by name, logging an exception as the engine does.</summary>
         internal static object Call(MonoBehaviour mb, string method, params object[] args)
         {
+            if (mb.destroyed) return null;
             var key = (mb.GetType(), method);
             if (!methods.TryGetValue(key, out var info))
             {
