@@ -133,6 +133,21 @@ public class RuleTests
     }
 
     [Fact]
+    public void AFileThatFailsItsCheckIsDeletedAndDownloadedAgain()
+    {
+        new GameObject("DownloadManager").AddComponent<DownloadManager>();
+        var id = NewID();
+        var path = Path.Combine(DownloadManager.GetCacheDirectoryPath(), id, "garden-2d.png");
+        Directory.CreateDirectory(Path.GetDirectoryName(path));
+        File.WriteAllText(path, "not the served picture");
+        var item = Item(id, "a", "image", "3D Image", "http://library.example/files/garden-2d.png").GetPrimaryDownloadableItem();
+        RunFrames(() => DownloadManager.GetVerified(item.id));
+        Assert.Equal(1f, item.GetProgress());
+        Assert.True(new Texture2D(2, 2).LoadImage(File.ReadAllBytes(path)));
+        EndScene();
+    }
+
+    [Fact]
     public void DataRequestsAreKeptInFilesAndReadBack()
     {
         var url = "http://library.example/recent/?format=json";
