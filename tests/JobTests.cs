@@ -148,14 +148,24 @@ public class JobTests
         }
     }
 
+    static string CommandLine(string processFolder)
+    {
+        try { return File.ReadAllText(Path.Combine(processFolder, "cmdline")).Replace('\0', ' '); }
+        catch (Exception) { return string.Empty; }
+    }
+
+    static string DownloadTinyCube(ProgramRun run)
+    {
+        run.Click(run.ShowUntil(TinyCube), "Action", TinyCube);
+        return run.ShowUntil(s => ProgramRun.Line(s, "Action", TinyCube).Contains("\"Play\""));
+    }
+
     [Fact]
     public void DownloadChecksCachesAndUnpacksAProgram()
     {
         using (var run = new ProgramRun())
         {
-            var screen = run.ShowUntil(TinyCube);
-            run.Click(screen, "Action", TinyCube);
-            screen = run.ShowUntil(s => ProgramRun.Line(s, "Action", TinyCube).Contains("\"Play\""));
+            var screen = DownloadTinyCube(run);
             var app = Path.Combine(run.DataPath, "Looking Glass Apps", "1", "tinycube", "Tiny Cube.app");
             Assert.True(File.Exists(Path.Combine(run.DataPath, "Looking Glass Apps", "1", "tinycube.zip")));
             Assert.Equal(UnixFileMode.UserExecute, File.GetUnixFileMode(Path.Combine(app, "Contents", "MacOS", "Tiny Cube")) & UnixFileMode.UserExecute);
@@ -169,9 +179,7 @@ public class JobTests
     {
         using (var run = new ProgramRun())
         {
-            var screen = run.ShowUntil(TinyCube);
-            run.Click(screen, "Action", TinyCube);
-            screen = run.ShowUntil(s => ProgramRun.Line(s, "Action", TinyCube).Contains("\"Play\""));
+            var screen = DownloadTinyCube(run);
             run.Click(screen, "Details", TinyCube);
             screen = run.ShowUntil("Uninstall \"Uninstall\" [button]");
             run.Click(screen, "Uninstall");
@@ -192,9 +200,7 @@ public class JobTests
     {
         using (var run = new ProgramRun())
         {
-            var screen = run.ShowUntil(TinyCube);
-            run.Click(screen, "Action", TinyCube);
-            screen = run.ShowUntil(s => ProgramRun.Line(s, "Action", TinyCube).Contains("\"Play\""));
+            var screen = DownloadTinyCube(run);
             run.Click(screen, "Action", TinyCube);
             run.WaitFor("Launch: " + Path.Combine(run.DataPath, "Looking Glass Apps", "1", "tinycube", "Tiny Cube.app"), 15, 0);
             run.WaitFor("Win32Exception", 15, 0);
@@ -259,11 +265,15 @@ public class JobTests
             run.Click(screen, "AboutUs");
             run.WaitFor("OpenURL: https://holoapp.example/about/", 15, 0);
             run.WaitFor("quiltscreensaver.png at priority 4", 15, 0);
-            int start = run.Count;
-            run.Send("type RendererPort 46123");
-            run.Click(screen, "LaunchRenderer");
-            run.WaitFor("Renderer: quit", 15, start);
-            run.WaitFor("quiltscreensaver.png at priority 4", 15, start);
+            foreach (var port in new[] { "abc", "46123" })
+            {
+                int start = run.Count;
+                run.Send("type RendererPort " + port);
+                run.Click(screen, "LaunchRenderer");
+                run.WaitFor("Renderer: quit", 15, start);
+                run.WaitFor("quiltscreensaver.png at priority 4", 15, start);
+            }
+            Assert.Contains(Directory.GetDirectories("/proc"), dir => CommandLine(dir).Contains("-library-port 46123 "));
             run.Click(screen, "Quit");
             Assert.Contains("OpenURL: https://holoapp.example/privacy-policy/", run.Quit());
         }
