@@ -361,6 +361,41 @@ public class JobTests
     }
 
     [Fact]
+    public void PluggingTheDisplayInOrOutSetsTheRenderingAgain()
+    {
+        var deviceObject = new UnityEngine.GameObject("DeviceManager");
+        deviceObject.SetActive(false);
+        deviceObject.AddComponent<DeviceManager>().internetReachabilityVerifier = deviceObject.AddComponent<InternetReachabilityVerifier>();
+        var layoutObject = new UnityEngine.GameObject("LayoutManager");
+        layoutObject.SetActive(false);
+        layoutObject.AddComponent<LayoutManager>().navigationBarItems = new NavigationBarItem[0];
+        UnityEngine.Player.Load(new[] { deviceObject, layoutObject });
+        UnityEngine.Player.Frame();
+        var console = Console.Out;
+        var output = new StringWriter();
+        Console.SetOut(output);
+        try
+        {
+            foreach (var joysticks in new[] { "HoloPlay Display", "" })
+            {
+                Environment.SetEnvironmentVariable("PLAYER_JOYSTICKS", joysticks);
+                output.GetStringBuilder().Clear();
+                UnityEngine.Player.Frame();
+                UnityEngine.Player.Frame();
+                Assert.Equal(joysticks != "", DeviceManager.GetIsLookingGlassConnected());
+                Assert.Contains("Renderer: set up the display", output.ToString());
+            }
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("PLAYER_JOYSTICKS", null);
+            Console.SetOut(console);
+            UnityEngine.Application.Quit();
+            UnityEngine.Player.Frame();
+        }
+    }
+
+    [Fact]
     public void RendererRunsWhatItReceivesOnItsPortAndEndsWithItsLauncher()
     {
         using (var launcher = Process.Start("sleep", "5"))
