@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
@@ -154,6 +155,15 @@ public class JobTests
         catch (Exception) { return string.Empty; }
     }
 
+    /// <summary>The program's cache folder: the one beside its data folder.</summary>
+    static string CacheFolder(ProgramRun run)
+    {
+        return Directory.GetDirectories(run.DataPath).Single(dir => Path.GetFileName(dir) != "data");
+    }
+
+    /// <summary>A joystick name that DeviceManager takes for the display.</summary>
+    static readonly string DisplayJoystick = typeof(DeviceManager).GetField("deviceName", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).GetValue(null) + " Display";
+
     static string DownloadTinyCube(ProgramRun run)
     {
         run.Click(run.ShowUntil(TinyCube), "Action", TinyCube);
@@ -166,8 +176,8 @@ public class JobTests
         using (var run = new ProgramRun())
         {
             var screen = DownloadTinyCube(run);
-            var app = Path.Combine(run.DataPath, "Looking Glass Apps", "1", "tinycube", "Tiny Cube.app");
-            Assert.True(File.Exists(Path.Combine(run.DataPath, "Looking Glass Apps", "1", "tinycube.zip")));
+            var app = Path.Combine(CacheFolder(run), "1", "tinycube", "Tiny Cube.app");
+            Assert.True(File.Exists(Path.Combine(CacheFolder(run), "1", "tinycube.zip")));
             Assert.Equal(UnixFileMode.UserExecute, File.GetUnixFileMode(Path.Combine(app, "Contents", "MacOS", "Tiny Cube")) & UnixFileMode.UserExecute);
             run.Quit();
             Assert.Contains("\"11\"", File.ReadAllText(Path.Combine(run.DataPath, "data", "verified.txt")));
@@ -184,14 +194,14 @@ public class JobTests
             screen = run.ShowUntil("Uninstall \"Uninstall\" [button]");
             run.Click(screen, "Uninstall");
             screen = run.ShowUntil("Uninstall \"Uninstall\" [button disabled]");
-            Assert.False(File.Exists(Path.Combine(run.DataPath, "Looking Glass Apps", "1", "tinycube.zip")));
+            Assert.False(File.Exists(Path.Combine(CacheFolder(run), "1", "tinycube.zip")));
             run.Click(screen, "Action", "Creators");
             screen = run.ShowUntil(s => s.Contains("Uninstall \"Uninstall\" [button]") && s.Contains("Update \"Update\" [button]"));
             int start = run.Count;
             run.Click(screen, "Update");
             run.WaitFor("deleting: ", 15, start);
             screen = run.ShowUntil(s => !s.Contains("Loading") && s.Contains("Uninstall \"Uninstall\" [button]"));
-            Assert.True(File.Exists(Path.Combine(run.DataPath, "Looking Glass Apps", "1", "tinycube.zip")));
+            Assert.True(File.Exists(Path.Combine(CacheFolder(run), "1", "tinycube.zip")));
         }
     }
 
@@ -202,7 +212,7 @@ public class JobTests
         {
             var screen = DownloadTinyCube(run);
             run.Click(screen, "Action", TinyCube);
-            run.WaitFor("Launch: " + Path.Combine(run.DataPath, "Looking Glass Apps", "1", "tinycube", "Tiny Cube.app"), 15, 0);
+            run.WaitFor("Launch: " + Path.Combine(CacheFolder(run), "1", "tinycube", "Tiny Cube.app"), 15, 0);
             run.WaitFor("Win32Exception", 15, 0);
         }
     }
@@ -344,7 +354,7 @@ public class JobTests
     public void DeviceCalibrationWarningAndInternetStatus()
     {
         var data = ProgramRun.NewDataPath();
-        using (var run = new ProgramRun(data, "PLAYER_JOYSTICKS", "HoloPlay Display"))
+        using (var run = new ProgramRun(data, "PLAYER_JOYSTICKS", DisplayJoystick))
         {
             Assert.Contains("No calibration data", run.ShowUntil(s => s.Contains("Message") && s.Contains(TinyCube)));
             run.Quit();
@@ -376,7 +386,7 @@ public class JobTests
         Console.SetOut(output);
         try
         {
-            foreach (var joysticks in new[] { "HoloPlay Display", "" })
+            foreach (var joysticks in new[] { DisplayJoystick, "" })
             {
                 Environment.SetEnvironmentVariable("PLAYER_JOYSTICKS", joysticks);
                 output.GetStringBuilder().Clear();

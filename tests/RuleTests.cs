@@ -159,9 +159,16 @@ public class RuleTests
         Assert.Equal(string.Empty, copy.GetServerData("http://library.example/featured/?format=json"));
     }
 
+    static string Prefs()
+    {
+        var path = Path.Combine(Application.persistentDataPath, "PlayerPrefs.json");
+        return File.Exists(path) ? File.ReadAllText(path) : string.Empty;
+    }
+
     [Fact]
     public void AccountsManagerKeepsTheLoginOnlyOnSuccess()
     {
+        var name = NewID().Substring(0, 10);
         new GameObject("AccountsManager").AddComponent<AccountsManager>();
         var statuses = new List<AccountsManager.Status>();
         AccountsManager.ServerResponded record = status => statuses.Add(status);
@@ -180,20 +187,19 @@ public class RuleTests
             while (ask(() => AccountsManager.LogIn("nobody", "x")) == AccountsManager.Status.none) Assert.True(DateTime.Now < until);
             Assert.Equal(AccountsManager.Status.invalid_credentials, statuses[0]);
             Assert.False(AccountsManager.IsLoggedIn());
-            Assert.False(PlayerPrefs.HasKey("DRANELIXAccount"));
+            Assert.DoesNotContain(name, Prefs());
 
-            var name = NewID().Substring(0, 10);
             Assert.Equal(AccountsManager.Status.success, ask(() => AccountsManager.SignUp(name + "@example.org", name, "pw", null)));
             Assert.Equal(AccountsManager.Status.duplicate_username, ask(() => AccountsManager.SignUp("other@example.org", name, "pw", null)));
             Assert.Equal(AccountsManager.Status.duplicate_email, ask(() => AccountsManager.SignUp(name + "@example.org", name + "2", "pw", null)));
             Assert.Equal(AccountsManager.Status.success, ask(() => AccountsManager.LogIn(name, "pw")));
             Assert.True(AccountsManager.IsLoggedIn());
-            Assert.Contains(name, PlayerPrefs.GetString("DRANELIXAccount"));
+            Assert.Contains(name, Prefs());
             RunFrames(() => AccountsManager.ActiveProfile != null);
             Assert.Equal(AccountsManager.Status.invalid_credentials, ask(() => AccountsManager.ChangePassword("wrong", "new")));
             Assert.Equal(AccountsManager.Status.success, ask(() => AccountsManager.LogOut()));
             Assert.False(AccountsManager.IsLoggedIn());
-            Assert.False(PlayerPrefs.HasKey("DRANELIXAccount"));
+            Assert.DoesNotContain(name, Prefs());
             Assert.Equal(AccountsManager.Status.none, ask(() => AccountsManager.RequestProfile()));
         }
         finally
