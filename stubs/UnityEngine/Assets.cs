@@ -46,7 +46,6 @@ namespace UnityEngine
     {
         readonly Dictionary<string, float> floats = new Dictionary<string, float>();
         public void SetFloat(string name, float value) { floats[name] = value; }
-        public float GetFloat(string name) { return floats.TryGetValue(name, out var v) ? v : 0f; }
     }
 
     public class AudioClip : Object

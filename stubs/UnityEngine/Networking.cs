@@ -45,13 +45,12 @@ namespace UnityEngine
 
 namespace UnityEngine.Networking
 {
-    public class DownloadHandler : IDisposable
+    public class DownloadHandler
     {
         internal MemoryStream buffer = new MemoryStream();
         public byte[] data { get { return buffer.ToArray(); } }
         public string text { get { return Encoding.UTF8.GetString(data); } }
         internal virtual Stream Open() { return buffer; }
-        public void Dispose() { }
     }
 
     public class DownloadHandlerBuffer : DownloadHandler { }

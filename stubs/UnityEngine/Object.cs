@@ -32,7 +32,6 @@ namespace UnityEngine
         internal bool destroyed;
 
         public virtual string name { get { return objectName; } set { objectName = value; } }
-        public int GetInstanceID() { return instanceID; }
 
         static bool IsNull(Object o) { return o is null || o.destroyed; }
         public static implicit operator bool(Object o) { return !IsNull(o); }
@@ -64,7 +63,6 @@ namespace UnityEngine
         {
             if (original is Texture2D texture) return (T)(Object)texture.Copy();
             if (original is GameObject go) return (T)(Object)Player.Clone(go, parent);
-            if (original is Component c) return (T)(Object)Player.Clone(c.gameObject, parent).GetComponent(c.GetType());
             throw new ArgumentException("Cannot instantiate " + original);
         }
     }
@@ -76,15 +74,14 @@ namespace UnityEngine
         readonly RectTransform rectTransform;
 
         public GameObject() : this("New Game Object") { }
-        public GameObject(string name, params Type[] types) : this(name, true, types) { }
+        public GameObject(string name) : this(name, true) { }
 
-        internal GameObject(string name, bool inScene, params Type[] types)
+        internal GameObject(string name, bool inScene)
         {
             this.name = name;
             rectTransform = new RectTransform { gameObject = this };
             components.Add(rectTransform);
             if (inScene) Player.roots.Add(this);
-            foreach (var t in types) AddComponent(t);
         }
 
         public Transform transform { get { return rectTransform; } }
@@ -142,15 +139,13 @@ namespace UnityEngine
         public T[] GetComponentsInChildren<T>(bool includeInactive = false) { return gameObject.GetComponentsInChildren<T>(includeInactive); }
     }
 
-    public class Transform : Component, IEnumerable
+    public class Transform : Component
     {
         internal readonly List<Transform> children = new List<Transform>();
         Transform parentTransform;
 
         public Transform parent { get { return parentTransform; } set { SetParent(value); } }
         public int childCount { get { return children.Count; } }
-        public Transform GetChild(int index) { return children[index]; }
-        public IEnumerator GetEnumerator() { return children.ToList().GetEnumerator(); }
 
         public void SetParent(Transform newParent, bool worldPositionStays = true)
         {
@@ -185,7 +180,6 @@ namespace UnityEngine
             get { return m_Enabled; }
             set { if (m_Enabled == value) return; m_Enabled = value; if (this is MonoBehaviour mb) Player.EnabledChanged(mb); }
         }
-        public bool isActiveAndEnabled { get { return m_Enabled && gameObject.activeInHierarchy; } }
     }
 
     public class YieldInstruction { }
@@ -275,7 +269,5 @@ namespace UnityEngine
         }
 
         public void StopCoroutine(Coroutine routine) { if (routine != null) routine.done = true; }
-
-        public void StopAllCoroutines() { foreach (var c in coroutines) c.done = true; coroutines.Clear(); }
     }
 }

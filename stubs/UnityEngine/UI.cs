@@ -59,7 +59,6 @@ namespace UnityEngine.Events
     {
         public void AddListener(UnityAction call) { runtime.Add(call); }
         public void AddPersistentListener(UnityAction call) { AddPersistentListener((Delegate)call); }
-        public void RemoveListener(UnityAction call) { runtime.Remove(call); }
         public void Invoke() { InvokeAll(new object[0]); }
     }
 
@@ -67,7 +66,6 @@ namespace UnityEngine.Events
     {
         public void AddListener(UnityAction<T0> call) { runtime.Add(call); }
         public void AddPersistentListener(UnityAction<T0> call) { AddPersistentListener((Delegate)call); }
-        public void RemoveListener(UnityAction<T0> call) { runtime.Remove(call); }
         public void Invoke(T0 arg0) { InvokeAll(new object[] { arg0 }); }
     }
 }
@@ -167,7 +165,6 @@ namespace UnityEngine.UI
 
     public class AspectRatioFitter : UIBehaviour
     {
-        public float aspectRatio = 1f;
         protected void SetDirty() { }
     }
 }

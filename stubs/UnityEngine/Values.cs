@@ -164,7 +164,7 @@ namespace UnityEngine
             Save();
         }
 
-        public static void Save() { File.WriteAllText(loadedFrom ?? Path.Combine(Application.persistentDataPath, "PlayerPrefs.json"), JsonSerializer.Serialize(Prefs)); }
+        static void Save() { File.WriteAllText(loadedFrom ?? Path.Combine(Application.persistentDataPath, "PlayerPrefs.json"), JsonSerializer.Serialize(Prefs)); }
         public static bool HasKey(string key) { return Prefs.ContainsKey(key); }
         public static void DeleteKey(string key) { if (Prefs.Remove(key)) Save(); }
         public static void SetInt(string key, int value) { Set(key, value); }
