@@ -79,7 +79,10 @@ public static class Startup
 		layoutManager.splashCanvasGroup = splash.AddComponent<CanvasGroup>();
 		Label(splash.transform, "Logo", "Library");
 
-		var prefabs = Root("Prefabs").transform;
+		// Prefabs sit under an inactive object, outside the scene's lifecycle.
+		var prefabsObject = new GameObject("Prefabs");
+		prefabsObject.SetActive(false);
+		var prefabs = prefabsObject.transform;
 		layoutManager.cardPrefab = BuildCard(prefabs, "Card", false).gameObject;
 		viewManager.viewPrefabs = new GameObject[Enum.GetValues(typeof(ViewManager.ViewType)).Length - 2];
 		viewManager.viewPrefabs[(int)ViewManager.ViewType.Main] = BuildHome(prefabs);
@@ -332,7 +335,7 @@ public static class Startup
 	/// </summary>
 	static void Activate()
 	{
-		Player.Load(roots.Where(root => root.name != "Prefabs"));
+		Player.Load(roots);
 		roots.Clear();
 	}
 
