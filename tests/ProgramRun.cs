@@ -64,7 +64,7 @@ sealed class ProgramRun : IDisposable
         Send("show");
         Send("?");
         var since = WaitFor("commands:", 15, start);
-        return since.Substring(0, since.IndexOf("commands:"));
+        return string.Join("\n", since.Substring(0, since.IndexOf("commands:")).Split('\n').Where(l => Regex.IsMatch(l, @"^ *\d+\. ")));
     }
 
     public string ShowUntil(Func<string, bool> done, int seconds = 15)

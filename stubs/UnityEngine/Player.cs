@@ -34,6 +34,8 @@ namespace UnityEngine
         /// <summary>Runs frames until the program quits; with readInput, typed lines drive it and the end of input quits.</summary>
         public static void Run(bool readInput)
         {
+            // Each line goes out in one write, so a renderer sharing the console never splits it.
+            Console.SetOut(new System.IO.StreamWriter(Console.OpenStandardOutput(), new UTF8Encoding(false), 1 << 16) { AutoFlush = true });
             if (readInput)
             {
                 var reader = new Thread(() =>
@@ -124,7 +126,7 @@ namespace UnityEngine
             string verb = parts[0].ToLowerInvariant();
             switch (verb)
             {
-                case "show": Console.Write(Show()); return;
+                case "show": foreach (var row in Show().Split('\n', StringSplitOptions.RemoveEmptyEntries)) Console.WriteLine(row); return;
                 case "quit": Application.Quit(); return;
                 case "wait":
                     if (parts.Length > 1 && float.TryParse(parts[1], NumberStyles.Float, CultureInfo.InvariantCulture, out var seconds))
