@@ -121,9 +121,7 @@ public class JobTests
         var data = ProgramRun.NewDataPath();
         using (var run = new ProgramRun(data))
         {
-            var screen = run.ShowUntil(TinyCube);
-            run.Click(screen, "Details", TinyCube);
-            screen = run.ShowUntil("Info(Clone)");
+            var screen = run.OpenDetails(TinyCube);
             Assert.Contains("Creators \"Ada\"", screen);
             Assert.Contains("Square \"Jump\"", screen);
             Assert.Contains("Display 2", screen);
@@ -135,9 +133,8 @@ public class JobTests
             run.Click(screen, "HideSettingsNextTime");
             run.Click(screen, "Back");
             run.WaitFor("Analytics: ContentViewed ID=1, duration=", 15, 0);
-            screen = run.ShowUntil(s => !s.Contains("Info(Clone)"));
-            run.Click(screen, "Details", "Hand Garden");
-            screen = run.ShowUntil("Info(Clone)");
+            run.ShowUntil(s => !s.Contains("Info(Clone)"));
+            screen = run.OpenDetails("Hand Garden");
             Assert.Contains("LeapRequired", screen);
             run.Quit();
         }
