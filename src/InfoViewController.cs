@@ -149,8 +149,8 @@ public class InfoViewController : ViewController
 	}
 
 	/// <summary>
-	/// Fills the card from the current item; also called again after an update, so listeners added
-	/// here can be added a second time.
+	/// Fills the card from the current item; also called again after an update, so it first removes
+	/// the listeners that an earlier call added.
 	/// </summary>
 	void LayoutCard()
 	{
@@ -170,6 +170,10 @@ public class InfoViewController : ViewController
 		// Layout card ui if possible
 		if (cardBridge != null)
 		{
+			// Clear listeners from an earlier layout
+			cardBridge.RemoveAllListeners();
+			cardBridge.OnActionStateChanged -= new CardBridge.ActionStateChanged(UpdateUninstallUI);
+
 			// Listen for action state change
 			cardBridge.OnActionStateChanged += new CardBridge.ActionStateChanged(UpdateUninstallUI);
 

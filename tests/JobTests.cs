@@ -199,6 +199,10 @@ public class JobTests
             run.WaitFor("deleting: ", 15, start);
             screen = run.ShowUntil(s => !s.Contains("Loading") && s.Contains("Uninstall \"Uninstall\" [button]"));
             Assert.True(File.Exists(Path.Combine(CacheFolder(run), "1", "tinycube.zip")));
+            start = run.Count;
+            run.Click(screen, "Action", "Creators");
+            run.Show();
+            Assert.Single(run.WaitFor("Launch: ", 15, start).Split('\n'), l => l.StartsWith("Launch: "));
         }
     }
 
