@@ -311,7 +311,7 @@ public class JobTests
             run.Send("type Username " + name);
             run.Send("type Password first");
             run.Send("click SignUp");
-            run.ShowUntil("ProfilePanel");
+            run.ShowUntil("Username \"" + name + "\"");
             run.Send("click EditProfile");
             run.Send("type Bio Hello");
             run.Send("click ChoosePicture");

@@ -1,7 +1,8 @@
 // Stand-in for the two servers the program names: the content server (library.example and
 // library.vendor.example) and the accounts server (accounts.example), answering proxy-form
 // requests on 127.0.0.1. Content comes from content/catalog.json and content/files; accounts
-// live in memory while it runs.
+// (each with a picture, content/profile_pic.png until one is uploaded) live in the file that the
+// setting ACCOUNTS_FILE names, or in memory while it runs without it.
 using System.Collections.Concurrent;
 using System.Security.Cryptography;
 using System.Text.Json;
@@ -46,7 +47,18 @@ app.MapMethods("/files/{name}", new[] { "GET", "HEAD" }, async (HttpContext ctx,
 // the calls that carry the session need a live sessionid.
 var tokens = new ConcurrentDictionary<string, bool>();
 var sessions = new ConcurrentDictionary<string, string>();
-var users = new ConcurrentDictionary<string, User>();
+var accountsFile = Environment.GetEnvironmentVariable("ACCOUNTS_FILE");
+var fields = new JsonSerializerOptions { IncludeFields = true };
+var users = !string.IsNullOrEmpty(accountsFile) && File.Exists(accountsFile)
+    ? JsonSerializer.Deserialize<ConcurrentDictionary<string, User>>(File.ReadAllText(accountsFile), fields)!
+    : new ConcurrentDictionary<string, User>();
+var defaultPic = File.ReadAllBytes(Path.Combine(content, "profile_pic.png"));
+IResult Saved(string status)
+{
+    if (!string.IsNullOrEmpty(accountsFile))
+        lock (users) File.WriteAllText(accountsFile, JsonSerializer.Serialize(users, fields));
+    return Status(status);
+}
 IResult Status(string status) => Results.Json(new { status });
 
 string? Cookie(HttpRequest request, string name) =>
@@ -80,8 +92,8 @@ accounts.MapPost("/register/", async (HttpRequest request) =>
     string name = form["username"]!, email = form["email"]!;
     if (users.ContainsKey(name)) return Status("duplicate_username");
     if (users.Values.Any(u => u.Email == email)) return Status("duplicate_email");
-    users[name] = new User { Name = name, Password = form["password"]!, Email = email, DisplayName = form["display_name"].ToString() };
-    return Status("success");
+    users[name] = new User { Name = name, Password = form["password"]!, Email = email, DisplayName = form["display_name"].ToString(), Pic = defaultPic, PicName = "profile_pic.png" };
+    return Saved("success");
 });
 accounts.MapPost("/login/", async (HttpRequest request, HttpResponse response) =>
 {
@@ -100,7 +112,7 @@ accounts.MapPost("/logout/", (HttpRequest request) =>
 accounts.MapGet("/profile/", (HttpRequest request) =>
 {
     var user = SessionUser(request)!;
-    return Results.Json(new { display_name = user.DisplayName, email = user.Email, bio = user.Bio, profile_pic = user.PicName == null ? "" : "/media/" + user.PicName });
+    return Results.Json(new { display_name = user.DisplayName, email = user.Email, bio = user.Bio, profile_pic = "/media/" + user.PicName });
 });
 accounts.MapPost("/profile/", async (HttpRequest request) =>
 {
@@ -116,10 +128,9 @@ accounts.MapPost("/profile/", async (HttpRequest request) =>
         user.Pic = stream.ToArray();
         user.PicName = file.FileName;
     }
-    return Status("success");
+    return Saved("success");
 });
-accounts.MapGet("/profile_pic/", (HttpRequest request) =>
-    SessionUser(request)!.Pic is { } pic ? Results.Bytes(pic, "image/png") : Results.NotFound());
+accounts.MapGet("/profile_pic/", (HttpRequest request) => Results.Bytes(SessionUser(request)!.Pic, "image/png"));
 accounts.MapPost("/reset_passwd/", async (HttpRequest request) =>
 {
     var form = await request.ReadFormAsync();
@@ -131,21 +142,20 @@ accounts.MapPost("/change_passwd/", async (HttpRequest request) =>
     var form = await request.ReadFormAsync();
     if (user.Password != form["old_password"]) return Status("invalid_credentials");
     user.Password = form["new_password"]!;
-    return Status("success");
+    return Saved("success");
 });
 accounts.MapDelete("/delete/", (HttpRequest request) =>
 {
     var user = SessionUser(request)!;
     users.TryRemove(user.Name, out _);
     foreach (var s in sessions.Where(s => s.Value == user.Name)) sessions.TryRemove(s.Key, out _);
-    return Status("success");
+    return Saved("success");
 });
 
 app.Run();
 
 class User
 {
-    public string Name = "", Password = "", Email = "", DisplayName = "", Bio = "";
-    public byte[]? Pic;
-    public string? PicName;
+    public string Name = "", Password = "", Email = "", DisplayName = "", Bio = "", PicName = "";
+    public byte[] Pic = [];
 }
