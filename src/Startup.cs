@@ -18,7 +18,9 @@ public static class Startup
 		if (args.Contains("-renderer"))
 		{
 			BuildRendererScene();
-			Player.Run(false);
+			// Launched by the program it shares the program's console, so it reads typed input
+			// only when started by hand.
+			Player.Run(!args.Contains("-library-process-id"));
 		}
 		else
 		{

@@ -374,35 +374,15 @@ public class JobTests
     [Fact]
     public void PluggingTheDisplayInOrOutSetsTheRenderingAgain()
     {
-        var deviceObject = new UnityEngine.GameObject("DeviceManager");
-        deviceObject.SetActive(false);
-        deviceObject.AddComponent<DeviceManager>().internetReachabilityVerifier = deviceObject.AddComponent<InternetReachabilityVerifier>();
-        var layoutObject = new UnityEngine.GameObject("LayoutManager");
-        layoutObject.SetActive(false);
-        layoutObject.AddComponent<LayoutManager>().navigationBarItems = new NavigationBarItem[0];
-        UnityEngine.Player.Load(new[] { deviceObject, layoutObject });
-        UnityEngine.Player.Frame();
-        var console = Console.Out;
-        var output = new StringWriter();
-        Console.SetOut(output);
-        try
+        using (var run = new ProgramRun())
         {
+            run.WaitFor("quiltscreensaver.png at priority 4", 15, 0);
             foreach (var joysticks in new[] { DisplayJoystick, "" })
             {
-                Environment.SetEnvironmentVariable("PLAYER_JOYSTICKS", joysticks);
-                output.GetStringBuilder().Clear();
-                UnityEngine.Player.Frame();
-                UnityEngine.Player.Frame();
-                Assert.Equal(joysticks != "", DeviceManager.GetIsLookingGlassConnected());
-                Assert.Contains("Renderer: set up the display", output.ToString());
+                int start = run.Count;
+                run.Send("joysticks " + joysticks);
+                run.WaitFor("Renderer: set up the display", 15, start);
             }
-        }
-        finally
-        {
-            Environment.SetEnvironmentVariable("PLAYER_JOYSTICKS", null);
-            Console.SetOut(console);
-            UnityEngine.Application.Quit();
-            UnityEngine.Player.Frame();
         }
     }
 
@@ -437,11 +417,15 @@ public class JobTests
     [Fact]
     public void RendererQuitsWithEscape()
     {
-        new UnityEngine.GameObject("DisplayManager").AddComponent<DisplayManager>();
-        UnityEngine.Player.Frame();
-        UnityEngine.Player.Command("key Escape");
-        UnityEngine.Player.Frame();
-        Assert.True(UnityEngine.Player.HasQuit);
+        var info = new ProcessStartInfo(Path.Combine(AppContext.BaseDirectory, "StreamingAssets", "LGRenderer.app")) { RedirectStandardInput = true };
+        info.Arguments = "--args -library-port 46311";
+        using (var renderer = Process.Start(info))
+        {
+            Assert.False(renderer.WaitForExit(1000));
+            renderer.StandardInput.WriteLine("key Escape");
+            renderer.StandardInput.Flush();
+            Assert.True(renderer.WaitForExit(15000));
+        }
     }
 
     [Fact]

@@ -136,10 +136,11 @@ namespace UnityEngine
                     if (parts.Length > 1 && Enum.TryParse<KeyCode>(parts[1], true, out var key)) Input.Press(key);
                     else Console.WriteLine("no such key");
                     return;
+                case "joysticks": Input.SetJoystickNames(line.Trim().Substring(verb.Length).Trim()); return;
             }
             if (verb != "click" && verb != "type" && verb != "hover" && verb != "unhover")
             {
-                Console.WriteLine("commands: show, click X, type X TEXT, hover X, unhover X, key NAME, wait SECONDS, quit");
+                Console.WriteLine("commands: show, click X, type X TEXT, hover X, unhover X, key NAME, joysticks NAME,..., wait SECONDS, quit");
                 return;
             }
             var target = parts.Length > 1 ? Find(parts[1]) : null;
