@@ -74,14 +74,16 @@ namespace UnityEngine
         public static bool GetKey(KeyCode key) { return down.Contains(key); }
         public static bool GetKeyDown(KeyCode key) { return down.Contains(key); }
 
-        static string[] joystickNames = SplitNames(Environment.GetEnvironmentVariable("PLAYER_JOYSTICKS"));
-        static string[] SplitNames(string names) { return string.IsNullOrEmpty(names) ? new string[0] : names.Split(','); }
+        static string joystickNames = Environment.GetEnvironmentVariable("PLAYER_JOYSTICKS");
 
         /// <summary>The typed command `joysticks NAME,...` sets them; none for an empty list.</summary>
-        internal static void SetJoystickNames(string names) { joystickNames = SplitNames(names); }
+        internal static void SetJoystickNames(string names) { joystickNames = names; }
 
         /// <summary>From the PLAYER_JOYSTICKS setting (names separated by commas) at start; none by default.</summary>
-        public static string[] GetJoystickNames() { return joystickNames; }
+        public static string[] GetJoystickNames()
+        {
+            return string.IsNullOrEmpty(joystickNames) ? new string[0] : joystickNames.Split(',');
+        }
     }
 
     public static class Screen
