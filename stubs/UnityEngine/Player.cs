@@ -27,7 +27,7 @@ namespace UnityEngine
         static bool quitRequested, focusSent, typedInput;
 
         /// <summary>True once Application.Quit has been carried out.</summary>
-        public static bool HasQuit { get; private set; }
+        static bool HasQuit;
 
         internal static void RequestQuit() { quitRequested = true; }
 
@@ -112,7 +112,7 @@ namespace UnityEngine
         public static void TakeNextLine(Action<string> consumer) { lineConsumer = consumer; }
 
         /// <summary>Carries out one typed line.</summary>
-        public static void Command(string line)
+        static void Command(string line)
         {
             if (lineConsumer != null)
             {
