@@ -756,6 +756,8 @@ public class LayoutManager : Singleton<LayoutManager>
 			var isTwoScreen = IsTwoScreen(id);
 
 			var info = new ProcessStartInfo(path);
+			// The .app folder goes to the system's opener, which the engine's runtime does unless told not to.
+			info.UseShellExecute = true;
 			if (id != "38")
 			{
 				// all but screen display which doesn't have a LG

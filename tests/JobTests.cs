@@ -207,14 +207,17 @@ public class JobTests
     }
 
     [Fact]
-    public void LaunchHandsTheDownloadedProgramToTheSystem()
+    public void LaunchRunsTheDownloadedProgramAndTearsDownTheDisplay()
     {
         using (var run = new ProgramRun())
         {
             var screen = DownloadTinyCube(run);
+            int start = run.Count;
             run.Click(screen, "Action", TinyCube);
-            run.WaitFor("Launch: " + Path.Combine(CacheFolder(run), "1", "tinycube", "Tiny Cube.app"), 15, 0);
-            run.WaitFor("Win32Exception", 15, 0);
+            var launch = "Launch: " + Path.Combine(CacheFolder(run), "1", "tinycube", "Tiny Cube.app");
+            int launched = start + Array.IndexOf(run.WaitFor(launch, 15, start).Split('\n'), launch);
+            run.WaitFor("Tiny Cube running", 15, launched);
+            run.WaitFor("Renderer: tear down the display", 15, launched);
         }
     }
 
