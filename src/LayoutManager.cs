@@ -429,9 +429,9 @@ public class LayoutManager : Singleton<LayoutManager>
 	}
 
 	/// <summary>
-	/// A responding process is asked to close its main window, and one that is not responding is
-	/// killed. The entry is removed either way, so a process that ignores the close request is no
-	/// longer tracked.
+	/// A responding process is asked to close its main window; one that is not responding, or
+	/// whose close request fails, is killed. The entry is removed either way, so a process that
+	/// ignores the close request is no longer tracked.
 	/// </summary>
 	void internalKillProcessByIndex(int index, bool updateRender)
 	{
@@ -439,11 +439,7 @@ public class LayoutManager : Singleton<LayoutManager>
 		{
 			if (!runningProcesses[index].HasExited)
 			{
-				if (runningProcesses[index].Responding)
-				{
-					runningProcesses[index].CloseMainWindow();
-				}
-				else
+				if (!runningProcesses[index].Responding || !runningProcesses[index].CloseMainWindow())
 				{
 					runningProcesses[index].Kill();
 				}
@@ -755,9 +751,8 @@ public class LayoutManager : Singleton<LayoutManager>
 
 			var isTwoScreen = IsTwoScreen(id);
 
-			var info = new ProcessStartInfo(path);
-			// The .app folder goes to the system's opener, which the engine's runtime does unless told not to.
-			info.UseShellExecute = true;
+			// The system's opener gets the .app folder and, after it, the program's arguments.
+			var info = new ProcessStartInfo("open", "\"" + path + "\" ");
 			if (id != "38")
 			{
 				// all but screen display which doesn't have a LG

@@ -207,7 +207,7 @@ public class JobTests
     }
 
     [Fact]
-    public void LaunchRunsTheDownloadedProgramAndTearsDownTheDisplay()
+    public void LaunchRunsTheProgramWithItsArgumentsFocusesItAndBackEndsIt()
     {
         using (var run = new ProgramRun())
         {
@@ -216,8 +216,16 @@ public class JobTests
             run.Click(screen, "Action", TinyCube);
             var launch = "Launch: " + Path.Combine(CacheFolder(run), "1", "tinycube", "Tiny Cube.app");
             int launched = start + Array.IndexOf(run.WaitFor(launch, 15, start).Split('\n'), launch);
+            var running = "Tiny Cube running -show-screen-selector -screen-width 2560 -screen-height 1600 -screen-quality Fantastic -adapter 2";
             run.WaitFor("Tiny Cube running", 15, launched);
-            run.WaitFor("Renderer: tear down the display", 15, launched);
+            Assert.Contains(running, run.WaitFor("Renderer: tear down the display", 15, launched).Split('\n'));
+            screen = run.ShowUntil("FocusHint");
+            run.Click(screen, "Focus", "FocusHint");
+            run.WaitFor("osascript: Tiny Cube to the front", 15, launched);
+            run.Click(screen, "Back");
+            run.WaitFor("Renderer: set up the display", 15, launched);
+            for (int i = 0; i < 50 && Process.GetProcessesByName("Tiny Cube").Length > 0; i++) Thread.Sleep(100);
+            Assert.Empty(Process.GetProcessesByName("Tiny Cube"));
         }
     }
 
