@@ -28,8 +28,7 @@ public class AccountsManager : Singleton<AccountsManager>
 		{
 			if (enumStatus == Status.none)
 			{
-				enumStatus = (Status)System.Enum.Parse(typeof(Status), status);
-				if (!System.Enum.IsDefined(typeof(Status), enumStatus))
+				if (!System.Enum.TryParse(status, out enumStatus) || !System.Enum.IsDefined(typeof(Status), enumStatus))
 				{
 					enumStatus = Status.none;
 				}
@@ -546,6 +545,10 @@ public class AccountsManager : Singleton<AccountsManager>
 			if (request.isNetworkError || request.isHttpError)
 			{
 				Debug.Log(request.error);
+				if (OnServerResponded != null)
+				{
+					OnServerResponded.Invoke(Status.none);
+				}
 			}
 			else
 			{

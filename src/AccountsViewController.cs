@@ -365,11 +365,15 @@ public class AccountsViewController : ViewController
         // Unbind the callback function from the AccountsManager.ServerResponded delegate to prevent another calling to this function.
         AccountsManager.OnServerResponded -= OnSignUpServerResponded;
 
+        // Hide the loading UI unless a log-in is chained, whose callback pops it.
+        if (status != AccountsManager.Status.success && ViewManager.GetCurrentView() == ViewManager.ViewType.Loading)
+        {
+            ViewManager.PopView();
+        }
+
         // Parse the status returned by the server.
         switch (status)
         {
-            // A none status does nothing, and the loading view pushed by SignUp stays until the
-            // chained log-in callback pops it.
             case AccountsManager.Status.none:
                 break;
             // On success the same username and password are sent as a log-in; the loading view is
@@ -595,8 +599,13 @@ public class AccountsViewController : ViewController
         // Unbind the callback from the AccountsManager.ServerResponded delegate to prevent another calling to this function.
         AccountsManager.OnServerResponded -= OnChangePasswordServerResponded;
 
-        // The loading view from ChangePassword is not popped here; on success the log-in callback
-        // pops it, otherwise it stays up.
+        // Hide the loading UI unless a log-in is chained, whose callback pops it.
+        if (status != AccountsManager.Status.success && ViewManager.GetCurrentView() == ViewManager.ViewType.Loading)
+        {
+            ViewManager.PopView();
+        }
+
+        // Parse the status returned by the server.
         switch (status)
         {
             case AccountsManager.Status.none:

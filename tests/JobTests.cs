@@ -331,8 +331,11 @@ public class JobTests
             var screen = run.ShowUntil("Bio \"Hello\"");
             Assert.Contains("Picture image 16x10", screen);
             run.Send("click EditProfile");
-            run.Send("type OldPassword first");
+            run.Send("type OldPassword wrong");
             run.Send("type NewPassword second");
+            run.Send("click ChangePassword");
+            run.ShowUntil(s => s.Contains("EditProfilePanel") && !s.Contains("Loading"));
+            run.Send("type OldPassword first");
             run.Send("click ChangePassword");
             run.ShowUntil(s => s.Contains("ProfilePanel") && !s.Contains("Loading"));
             run.Quit();
@@ -343,6 +346,14 @@ public class JobTests
             run.ShowUntil("Username \"" + name + "\"");
             run.Send("click LogOut");
             run.ShowUntil("LogInPanel");
+            run.Send("click ToSignUp");
+            run.Send("type Email other" + name + "@example.org");
+            run.Send("type Username " + name);
+            run.Send("type Password third");
+            run.Send("click SignUp");
+            run.WaitFor("duplicate_username", 15, 0);
+            run.ShowUntil(s => s.Contains("SignUpPanel") && !s.Contains("Loading"));
+            run.Send("click ToLogIn");
             run.Send("type Username " + name);
             run.Send("type Password first");
             run.Send("click LogIn");
@@ -354,6 +365,15 @@ public class JobTests
             run.Send("click DeleteAccount");
             run.ShowUntil(s => s.Contains("SignUpPanel") && !s.Contains("Loading"));
             run.Send("click ToLogIn");
+            run.Send("click ForgotPassword");
+            run.Send("type Email " + name + "@example.org");
+            run.Send("click ResetPassword");
+            run.WaitFor("resetting password ...", 15, 0);
+            Assert.Contains("ResetPasswordPanel", run.ShowUntil(s => !s.Contains("Loading")));
+        }
+        using (var run = new ProgramRun(data, "http_proxy", "http://127.0.0.1:9"))
+        {
+            run.Send("click About");
             run.Send("click ForgotPassword");
             run.Send("type Email " + name + "@example.org");
             run.Send("click ResetPassword");

@@ -201,6 +201,7 @@ public class RuleTests
             Assert.False(AccountsManager.IsLoggedIn());
             Assert.DoesNotContain(name, Prefs());
             Assert.Equal(AccountsManager.Status.none, ask(() => AccountsManager.RequestProfile()));
+            Assert.Equal(AccountsManager.Status.none, JsonUtility.FromJson<AccountsManager.ServerResponse>("{\"status\":\"locked\"}").GetStatus());
         }
         finally
         {
