@@ -163,6 +163,7 @@ public class DownloadableItem : ISerializationCallbackReceiver
 
     private DownloadData downloadData;
     private CompressionData compressionData;
+    private bool retried;
 
     public void OnBeforeSerialize() {}
 
@@ -282,8 +283,8 @@ public class DownloadableItem : ISerializationCallbackReceiver
     }
 
     /// <summary>
-    /// Verified files are recorded, and unverified ones are deleted and downloaded again. Zips are
-    /// unpacked before subscribers are notified.
+    /// Verified files are recorded, and unverified ones are deleted and downloaded again once;
+    /// subscribers hear only of a verified file. Zips are unpacked before subscribers are notified.
     /// </summary>
     public void internalDownloaded(string path)
     {
@@ -292,12 +293,18 @@ public class DownloadableItem : ISerializationCallbackReceiver
             if (downloadData.verified)
             {
                 DownloadManager.AddVerified(id);
+                retried = false;
             }
             else
             {
                 Delete();
-                Debug.Log("trying again");
-                Download();
+                if (!retried)
+                {
+                    retried = true;
+                    Debug.Log("trying again");
+                    Download();
+                }
+                return;
             }
         }
 

@@ -232,6 +232,7 @@ public class DownloadManager : Singleton<DownloadManager>
                 }
             }
         }
+        webRequest.Dispose();
 
         if(OnRequestedDataResolved != null) {
             OnRequestedDataResolved(url);
@@ -305,6 +306,7 @@ public class DownloadManager : Singleton<DownloadManager>
             if(activeDownloads.ContainsKey(url)) {
                 activeDownloads.Remove(url);
             }
+            webRequest.Dispose();
             yield break;
         }
 
@@ -318,6 +320,7 @@ public class DownloadManager : Singleton<DownloadManager>
         if(activeDownloads.ContainsKey(url)) {
             activeDownloads.Remove(url);
         }
+        webRequest.Dispose();
     }
 
     public static bool CancelDownload(string url) {
@@ -332,6 +335,7 @@ public class DownloadManager : Singleton<DownloadManager>
             var webRequest = activeDownloads[url].first;
             if(webRequest != null) {
                 webRequest.Abort();
+                webRequest.Dispose();
             }
 
             var downloadFile = activeDownloads[url].second;
@@ -448,7 +452,7 @@ public class DownloadManager : Singleton<DownloadManager>
             }
          }
 
-        var downloadChecksum = webRequest.GetResponseHeader("Etag").Replace("\"", string.Empty);
+        var downloadChecksum = (webRequest.GetResponseHeader("Etag") ?? string.Empty).Replace("\"", string.Empty);
         var localChecksum = Utilities.CalculateEtagChecksum(File.ReadAllBytes(path));
         var comparer = StringComparer.OrdinalIgnoreCase;
         if(comparer.Compare(downloadChecksum, localChecksum) == 0) {

@@ -141,9 +141,20 @@ public class RuleTests
         Directory.CreateDirectory(Path.GetDirectoryName(path));
         File.WriteAllText(path, "not the served picture");
         var item = Item(id, "a", "image", "3D Image", "http://library.example/files/garden-2d.png").GetPrimaryDownloadableItem();
+        var heard = new List<bool>();
+        item.OnDownloaded += downloaded => heard.Add(File.Exists(downloaded));
         RunFrames(() => DownloadManager.GetVerified(item.id));
         Assert.Equal(1f, item.GetProgress());
         Assert.True(new Texture2D(2, 2).LoadImage(File.ReadAllBytes(path)));
+        Assert.Equal(new[] { true }, heard);
+
+        // A reply with no ETag never passes; it is fetched once more, then left.
+        var missing = Item(NewID(), "b", "image", "3D Image", "http://library.example/files/missing.png").GetPrimaryDownloadableItem();
+        missing.OnDownloaded += downloaded => heard.Add(File.Exists(downloaded));
+        Assert.True(missing.Download());
+        RunFrames(() => !DownloadManager.IsDownloading(missing.itemFile));
+        Assert.Equal(0f, missing.GetProgress());
+        Assert.Equal(new[] { true }, heard);
         EndScene();
     }
 
