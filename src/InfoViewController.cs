@@ -52,18 +52,17 @@ public class InfoViewController : ViewController
 		float beginTime = Time.realtimeSinceStartup;
 
 		// Determine OS since it affects settings
-		bool isWindows = true;
-		// The assignment forces Windows, so the OSX hint is always shown and the WIN hint always
-		// hidden, and step numbers below start at 1 for resolution.
-		isWindows = true;       // override
+		bool isWindows = false;
+		// Windows hints number resolution as step 1, the others as step 2 after the monitor.
+		#if UNITY_STANDALONE_WIN
+			isWindows = true;
+		#endif
 
 		// Show/hide OS specific frame/settings
 		if (resolutionDialogSettingsWINHintRootObject != null)
-			resolutionDialogSettingsWINHintRootObject.SetActive(!isWindows);
-		// The OSX hint object shows while isWindows is true, the inverse of what the names
-		// suggest; swapping these flips which frame appears.
+			resolutionDialogSettingsWINHintRootObject.SetActive(isWindows);
 		if (resolutionDialogSettingsOSXHintRootObject != null)
-			resolutionDialogSettingsOSXHintRootObject.SetActive(isWindows);
+			resolutionDialogSettingsOSXHintRootObject.SetActive(!isWindows);
 
 		// Log content info
 		BrowserItem browserItem = LayoutManager.GetBrowserItemByIndex(BrowserItemIndex);
@@ -121,6 +120,7 @@ public class InfoViewController : ViewController
 			cardBridge.OnActionStateChanged -= new CardBridge.ActionStateChanged(UpdateUninstallUI);
 		LayoutManager.OnFocusChanged -= new LayoutManager.FocusChanged(UpdateFocusUI);
 		DeviceManager.OnInternetConnectionStatusChanged -= new DeviceManager.InternetConnectionStatusChanged(UpdateUpdateUI);
+		DownloadManager.OnRequestedDataResolved -= new DownloadManager.RequestedDataResolved(BrowserItemUpdated);
 
 		// Log total duration of content view if possible
 		if (!string.IsNullOrEmpty(id) && LayoutManager.ContentViewBeginTimes.ContainsKey(id))
@@ -497,9 +497,7 @@ public class InfoViewController : ViewController
 				if (browserItem.downloadableItems[i].platformType == "2D Preview")
 					LGRendererManager.ClearPreview(browserItem.downloadableItems[i]);
 
-				// Throws if the item has no primary downloadable item while some file has
-				// progress.
-				if (browserItem.downloadableItems[i].id == browserItem.GetPrimaryDownloadableItem().id)
+				if (browserItem.GetPrimaryDownloadableItem() != null && browserItem.downloadableItems[i].id == browserItem.GetPrimaryDownloadableItem().id)
 					shouldDownloadPrimary = true;
 				yield return null;
 
@@ -514,7 +512,7 @@ public class InfoViewController : ViewController
 		browserItemUpdated = false;
 		DownloadManager.OnRequestedDataResolved += new DownloadManager.RequestedDataResolved(BrowserItemUpdated);
 		DownloadManager.RequestData("http://library.example/browserItem/" + browserItem.id);
-		// Waits with no timeout; if no resolved url contains id, this loop never ends.
+		// Waits with no timeout; if no resolved url is this item's, this loop never ends.
 		while (!browserItemUpdated)
 			yield return null;
 
@@ -563,7 +561,7 @@ public class InfoViewController : ViewController
 	public void BrowserItemUpdated(string url)
 	{
 		// Check if this the completed response by checking the id
-		if (url.Contains(id))
+		if (url == "http://library.example/browserItem/" + id)
 		{
 			browserItemUpdated = true;
 			DownloadManager.OnRequestedDataResolved -= new DownloadManager.RequestedDataResolved(BrowserItemUpdated);

@@ -694,7 +694,7 @@ public class LayoutManager : Singleton<LayoutManager>
 
 					// This sound plays whenever a download is started, even when Download returns
 					// false.
-					AudioManager.PlaySoundEffect(AudioManager.SoundEffectType.DownloadCancel);
+					AudioManager.PlaySoundEffect(AudioManager.SoundEffectType.Click);
 				}
 				else if (fillAmount == 1)
 				{

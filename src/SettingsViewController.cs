@@ -25,14 +25,18 @@ public class SettingsViewController : ViewController {
 		if(versionText) {
 			versionText.text = "v" + VersionManager.GetVersionString();
 		}
+		bool isWindows = false;
+		#if UNITY_STANDALONE_WIN
+			isWindows = true;
+		#endif
 		for(int i = 0; i < osxObjects.Length; i++) {
 			if(osxObjects[i] != null) {
-				osxObjects[i].SetActive(true);
+				osxObjects[i].SetActive(!isWindows);
 			}
 		}
 		for(int i = 0; i < windowsObjects.Length; i++) {
 			if(windowsObjects[i] != null) {
-				windowsObjects[i].SetActive(false);
+				windowsObjects[i].SetActive(isWindows);
 			}
 		}
 	}

@@ -127,6 +127,7 @@ public class JobTests
             Assert.Contains("Display 2", screen);
             Assert.Contains("2560 x 1600", screen);
             Assert.Contains("<b>Fantastic</b>", screen);
+            Assert.Contains("<b>3</b>    Graphics quality", screen);
             Assert.Contains("BookmarkHint \"Add to My Collection\"", screen);
             Assert.DoesNotContain("LeapRequired", screen);
             run.WaitFor("tinycube-3d.png at priority 1", 15, 0);
