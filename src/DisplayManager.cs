@@ -117,7 +117,7 @@ public class DisplayManager : Singleton<DisplayManager>
         try
         {
             // Any exception from the lookup counts as the process having ended.
-            Process.GetProcessById(libraryProcessID);
+            Process.GetProcessById(libraryProcessID).Dispose();
             return true;
         }
         catch { }

@@ -234,9 +234,10 @@ public class LGRendererManager : Singleton<LGRendererManager>
         }
 
         rendererProcess = Process.Start(startInfo);
-        // UDP does not hold packets for a port nobody has bound yet, so the screen saver command
-        // waits two seconds after launch.
+        // UDP does not hold packets for a port nobody has bound yet, so the screen saver commands
+        // wait two seconds after launch.
         yield return initDuration;
+        EnactCommand("prepare|" + ScreenSaverString + "|5|false|false"); // Prepare Screen Saver
         ShowScreenSaver();
     }
 
@@ -282,7 +283,8 @@ public class LGRendererManager : Singleton<LGRendererManager>
 
                 // Packets without the terminator are dropped without a log.
                 if (message != null && message.Length > 0 && message[message.Length - 1] == endChar)
-                    messageBuffer.Add(message); // add to the observable queue ("listener")
+                    lock (messageBuffer)
+                        messageBuffer.Add(message); // add to the observable queue ("listener")
             }
             catch
             {
@@ -321,11 +323,15 @@ public class LGRendererManager : Singleton<LGRendererManager>
         while (true)
         {
             // Commands run here on the main thread, in arrival order, because ReceiveData only
-            // queues them from the background thread.
+            // queues them from the background thread; both hold the buffer's lock while they touch it.
             while (messageBuffer.Count > 0)
             {
-                var m = messageBuffer[0];
-                messageBuffer.RemoveAt(0);
+                string m;
+                lock (messageBuffer)
+                {
+                    m = messageBuffer[0];
+                    messageBuffer.RemoveAt(0);
+                }
                 EvaluateMessage(m);
             }
 
@@ -362,6 +368,7 @@ public class LGRendererManager : Singleton<LGRendererManager>
             }
             catch
             {
+                DestroyImmediate(rawImage);
                 rawImage = null;
             }
 
@@ -456,6 +463,7 @@ public class LGRendererManager : Singleton<LGRendererManager>
             }
             catch
             {
+                DestroyImmediate(temp);
                 temp = null;
             }
 
