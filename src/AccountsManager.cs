@@ -253,7 +253,7 @@ public class AccountsManager : Singleton<AccountsManager>
 
 	private IEnumerator DoGetToken()
 	{
-		string url = "http://accounts.example/accounts/token/";
+		string url = "https://accounts.example/accounts/token/";
 		using (UnityWebRequest request = UnityWebRequest.Get(url))
 		{
 			yield return request.SendWebRequest();
@@ -282,7 +282,7 @@ public class AccountsManager : Singleton<AccountsManager>
 
 	private IEnumerator DoRegister(string email, string username, string password, string displayName)
 	{
-		string url = "http://accounts.example/accounts/register/";
+		string url = "https://accounts.example/accounts/register/";
 
 		WWWForm form = new WWWForm();
 		form.AddField("username", username);
@@ -334,7 +334,7 @@ public class AccountsManager : Singleton<AccountsManager>
 			yield break;
 		}
 
-		string url = "http://accounts.example/accounts/login/";
+		string url = "https://accounts.example/accounts/login/";
 
 		WWWForm form = new WWWForm();
 		form.AddField("username", username);
@@ -388,7 +388,7 @@ public class AccountsManager : Singleton<AccountsManager>
 
 	private IEnumerator DoLogOut()
 	{
-		string url = "http://accounts.example/accounts/logout/";
+		string url = "https://accounts.example/accounts/logout/";
 
 		using (UnityWebRequest request = UnityWebRequest.Post(url, string.Empty))
 		{
@@ -427,7 +427,7 @@ public class AccountsManager : Singleton<AccountsManager>
 
 	private IEnumerator DoGetProfile()
 	{
-		string url = "http://accounts.example/accounts/profile/";
+		string url = "https://accounts.example/accounts/profile/";
 
 		using (UnityWebRequest request = UnityWebRequest.Get(url))
 		{
@@ -487,7 +487,7 @@ public class AccountsManager : Singleton<AccountsManager>
 			yield break;
 		}
 
-		string url = "http://accounts.example/accounts/profile_pic/";
+		string url = "https://accounts.example/accounts/profile_pic/";
 
 		using (UnityWebRequest request = UnityWebRequest.Get(url))
 		{
@@ -529,7 +529,7 @@ public class AccountsManager : Singleton<AccountsManager>
 
 	private IEnumerator DoResetPassword(string email)
 	{
-		string url = "http://accounts.example/accounts/reset_passwd/";
+		string url = "https://accounts.example/accounts/reset_passwd/";
 
 		WWWForm form = new WWWForm();
 
@@ -565,7 +565,7 @@ public class AccountsManager : Singleton<AccountsManager>
 
 	private IEnumerator DoUpdateProfile(string displayName, string email, string picPath, string bio)
 	{
-		string url = "http://accounts.example/accounts/profile/";
+		string url = "https://accounts.example/accounts/profile/";
 
 		WWWForm form = new WWWForm();
 
@@ -636,7 +636,7 @@ public class AccountsManager : Singleton<AccountsManager>
 			yield break;
 		}
 
-		string url = "http://accounts.example/accounts/change_passwd/";
+		string url = "https://accounts.example/accounts/change_passwd/";
 
 		WWWForm form = new WWWForm();
 
@@ -673,7 +673,7 @@ public class AccountsManager : Singleton<AccountsManager>
 
 	private IEnumerator DoDeleteUser()
 	{
-		string url = "http://accounts.example/accounts/delete/";
+		string url = "https://accounts.example/accounts/delete/";
 
 		using (UnityWebRequest request = UnityWebRequest.Delete(url))
 		{

@@ -12,13 +12,13 @@ public class DownloadManager : Singleton<DownloadManager>
 
     public static bool ResetVerified = false;
 
-    public const string Domain = "http://library.example";
-    public const string GeneralURL = "http://library.example/browserItem/?format=json";
-    public const string FeaturedURL = "http://library.example/featured/?format=json";
-    public const string RecentURL = "http://library.example/active-items/?format=json";
-    public const string InactiveURL = "http://library.example/recent/?format=json";
-    public const string SearchURL = "http://library.example/search/?";
-    public const string BrowserItemURL = "http://library.example/browserItem/";
+    public const string Domain = "https://library.example";
+    public const string GeneralURL = "https://library.example/browserItem/?format=json";
+    public const string FeaturedURL = "https://library.example/featured/?format=json";
+    public const string RecentURL = "https://library.example/active-items/?format=json";
+    public const string InactiveURL = "https://library.example/recent/?format=json";
+    public const string SearchURL = "https://library.example/search/?";
+    public const string BrowserItemURL = "https://library.example/browserItem/";
 
     public Texture2D defaultImage;
 

@@ -46,7 +46,7 @@ public class HomeViewController : ViewController
         DownloadManager.OnRequestedDataResolved += RequestedDataResolved;
 
         // Request for the dynamic data.
-        DownloadManager.RequestData("http://library.vendor.example/active-items/?format=json");
+        DownloadManager.RequestData("https://library.vendor.example/active-items/?format=json");
     }
 
     /// <summary>
@@ -83,7 +83,7 @@ public class HomeViewController : ViewController
     {
         // A substring match, so responses for other requested URLs that contain this one also
         // trigger a refresh.
-        if (url.Contains("http://library.vendor.example/active-items/?format=json"))
+        if (url.Contains("https://library.vendor.example/active-items/?format=json"))
         {
             // The grid is laid out first so the sub-category filter is applied to the new items.
             Refresh();

@@ -39,7 +39,7 @@ public class SearchViewController : ViewController
 	void RequestedDataResolved(string url)
 	{
 		// Check if this is the search response by checking its url
-		if (url.Contains("http://library.example/search/?"))
+		if (url.Contains("https://library.example/search/?"))
 			Refresh();
 	}
 
@@ -64,6 +64,6 @@ public class SearchViewController : ViewController
 			term = term.Substring(1);
 
 		// Request search
-		DownloadManager.RequestData("http://library.example/search/?q=" + WWW.EscapeURL(term) + "&field=" + (tagSearch ? "tag" : "name,description,author,tag"));
+		DownloadManager.RequestData("https://library.example/search/?q=" + WWW.EscapeURL(term) + "&field=" + (tagSearch ? "tag" : "name,description,author,tag"));
 	}
 }

@@ -44,7 +44,7 @@ public class JobTests
             Assert.DoesNotContain("Old Demo", screen);
             run.Quit();
         }
-        using (var run = new ProgramRun(data, "http_proxy", "http://127.0.0.1:9"))
+        using (var run = new ProgramRun(data, "http_proxy", "http://127.0.0.1:9", "https_proxy", "http://127.0.0.1:9"))
         {
             Assert.Contains("Ocean Loop", run.ShowUntil(TinyCube));
         }
@@ -372,7 +372,7 @@ public class JobTests
             run.WaitFor("resetting password ...", 15, 0);
             Assert.Contains("ResetPasswordPanel", run.ShowUntil(s => !s.Contains("Loading")));
         }
-        using (var run = new ProgramRun(data, "http_proxy", "http://127.0.0.1:9"))
+        using (var run = new ProgramRun(data, "http_proxy", "http://127.0.0.1:9", "https_proxy", "http://127.0.0.1:9"))
         {
             run.Send("click About");
             run.Send("click ForgotPassword");
@@ -394,7 +394,7 @@ public class JobTests
         }
         var calibration = Path.Combine(data, "calibration.json");
         File.WriteAllText(calibration, "{\"screenW\": {\"value\": 1536}, \"screenH\": {\"value\": 2048}}");
-        using (var run = new ProgramRun(data, "DISPLAY_CALIBRATION", calibration, "http_proxy", "http://127.0.0.1:9"))
+        using (var run = new ProgramRun(data, "DISPLAY_CALIBRATION", calibration, "http_proxy", "http://127.0.0.1:9", "https_proxy", "http://127.0.0.1:9"))
         {
             Assert.DoesNotContain("Message", run.ShowUntil(TinyCube));
             var screen = run.OpenDetails(TinyCube);

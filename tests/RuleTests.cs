@@ -100,7 +100,7 @@ public class RuleTests
     [Fact]
     public void ValidateDownloadChecksPresenceSizeAndChecksum()
     {
-        var request = UnityWebRequest.Get("http://library.example/files/nebula.png");
+        var request = UnityWebRequest.Get("https://library.example/files/nebula.png");
         request.SendWebRequest();
         RunFrames(() => request.isDone);
         var served = request.downloadHandler.data;
@@ -121,7 +121,7 @@ public class RuleTests
     public void CancellingADownloadStopsItAndDeletesTheFile()
     {
         new GameObject("DownloadManager").AddComponent<DownloadManager>();
-        var item = Item(NewID(), "a", "program", "OSX Binary", "http://library.example/files/garden.zip").GetPrimaryDownloadableItem();
+        var item = Item(NewID(), "a", "program", "OSX Binary", "https://library.example/files/garden.zip").GetPrimaryDownloadableItem();
         Assert.True(item.Download());
         Assert.True(DownloadManager.IsDownloading(item.itemFile));
         item.CancelDownload();
@@ -140,7 +140,7 @@ public class RuleTests
         var path = Path.Combine(DownloadManager.GetCacheDirectoryPath(), id, "garden-2d.png");
         Directory.CreateDirectory(Path.GetDirectoryName(path));
         File.WriteAllText(path, "not the served picture");
-        var item = Item(id, "a", "image", "3D Image", "http://library.example/files/garden-2d.png").GetPrimaryDownloadableItem();
+        var item = Item(id, "a", "image", "3D Image", "https://library.example/files/garden-2d.png").GetPrimaryDownloadableItem();
         var heard = new List<bool>();
         item.OnDownloaded += downloaded => heard.Add(File.Exists(downloaded));
         RunFrames(() => DownloadManager.GetVerified(item.id));
@@ -149,7 +149,7 @@ public class RuleTests
         Assert.Equal(new[] { true }, heard);
 
         // A reply with no ETag never passes; it is fetched once more, then left.
-        var missing = Item(NewID(), "b", "image", "3D Image", "http://library.example/files/missing.png").GetPrimaryDownloadableItem();
+        var missing = Item(NewID(), "b", "image", "3D Image", "https://library.example/files/missing.png").GetPrimaryDownloadableItem();
         missing.OnDownloaded += downloaded => heard.Add(File.Exists(downloaded));
         Assert.True(missing.Download());
         RunFrames(() => !DownloadManager.IsDownloading(missing.itemFile));
@@ -161,13 +161,13 @@ public class RuleTests
     [Fact]
     public void DataRequestsAreKeptInFilesAndReadBack()
     {
-        var url = "http://library.example/recent/?format=json";
+        var url = "https://library.example/recent/?format=json";
         var requests = new DataRequests();
         requests.AddServerData(url, "{\"count\":1}");
         Assert.True(File.Exists(Path.Combine(DownloadManager.GetDataDirectoryPath(), "recent.txt")));
         var copy = JsonUtility.FromJson<DataRequests>(JsonUtility.ToJson(requests));
         Assert.Equal("{\"count\":1}", copy.GetServerData(url));
-        Assert.Equal(string.Empty, copy.GetServerData("http://library.example/featured/?format=json"));
+        Assert.Equal(string.Empty, copy.GetServerData("https://library.example/featured/?format=json"));
     }
 
     static string Prefs()

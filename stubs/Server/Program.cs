@@ -1,14 +1,32 @@
 // Stand-in for the two servers the program names: the content server (library.example and
 // library.vendor.example) and the accounts server (accounts.example), answering proxy-form
-// requests on 127.0.0.1. Content comes from content/catalog.json and content/files; accounts
+// requests on 127.0.0.1, and https ones through CONNECT on a second port. Its certificate for
+// those names is made at each start and written to the file that the setting CERT_FILE names,
+// for the program to trust. Content comes from content/catalog.json and content/files; accounts
 // (each with a picture, content/profile_pic.png until one is uploaded) live in the file that the
 // setting ACCOUNTS_FILE names, or in memory while it runs without it.
+using System.Buffers;
 using System.Collections.Concurrent;
+using System.IO.Pipelines;
+using System.Net;
 using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 
-var app = WebApplication.CreateBuilder(args).Build();
+var builder = WebApplication.CreateBuilder(args);
+var certificate = Certificate("library.example", "library.vendor.example", "accounts.example");
+File.WriteAllText(Environment.GetEnvironmentVariable("CERT_FILE")!, certificate.ExportCertificatePem());
+builder.WebHost.ConfigureKestrel(kestrel =>
+{
+    kestrel.Listen(IPAddress.Loopback, 0);
+    kestrel.Listen(IPAddress.Loopback, 0, listen =>
+    {
+        listen.Use(next => async connection => { if (await Connected(connection.Transport)) await next(connection); });
+        listen.UseHttps(certificate);
+    });
+});
+var app = builder.Build();
 var content = Path.Combine(AppContext.BaseDirectory, "content");
 var catalog = JsonNode.Parse(File.ReadAllText(Path.Combine(content, "catalog.json")))!.AsArray().Select(n => n!.AsObject()).ToList();
 
@@ -153,6 +171,39 @@ accounts.MapDelete("/delete/", (HttpRequest request) =>
 });
 
 app.Run();
+
+static X509Certificate2 Certificate(params string[] names)
+{
+    using var key = RSA.Create(2048);
+    var request = new CertificateRequest("CN=" + names[0], key, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
+    var alternativeNames = new SubjectAlternativeNameBuilder();
+    foreach (var name in names) alternativeNames.AddDnsName(name);
+    request.CertificateExtensions.Add(alternativeNames.Build());
+    return request.CreateSelfSigned(DateTimeOffset.Now.AddDays(-1), DateTimeOffset.Now.AddYears(1));
+}
+
+// Reads the proxy's CONNECT request and answers it; what follows on the connection is TLS.
+static async Task<bool> Connected(IDuplexPipe transport)
+{
+    while (true)
+    {
+        var read = await transport.Input.ReadAsync();
+        if (HeaderEnd(read.Buffer) is { } end)
+        {
+            transport.Input.AdvanceTo(end);
+            await transport.Output.WriteAsync("HTTP/1.1 200 Connection established\r\n\r\n"u8.ToArray());
+            return true;
+        }
+        transport.Input.AdvanceTo(read.Buffer.Start, read.Buffer.End);
+        if (read.IsCompleted) return false;
+    }
+}
+
+static SequencePosition? HeaderEnd(ReadOnlySequence<byte> buffer)
+{
+    var reader = new SequenceReader<byte>(buffer);
+    return reader.TryReadTo(out ReadOnlySequence<byte> _, "\r\n\r\n"u8) ? reader.Position : null;
+}
 
 class User
 {

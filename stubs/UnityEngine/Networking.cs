@@ -1,5 +1,5 @@
 // Engine stand-in: UnityWebRequest and its handlers, and WWWForm, sending real HTTP with
-// HttpClient (which takes its proxy from the standard http_proxy setting).
+// HttpClient (which takes its proxies from the standard http_proxy and https_proxy settings).
 using System;
 using System.Collections.Generic;
 using System.IO;
