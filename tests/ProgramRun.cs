@@ -26,6 +26,8 @@ sealed class ProgramRun : IDisposable
         var info = new ProcessStartInfo("dotnet") { RedirectStandardInput = true, RedirectStandardOutput = true, UseShellExecute = false };
         info.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "Catalogue.dll"));
         info.Environment["PLAYER_DATA_PATH"] = DataPath;
+        // The program reaches its servers over https alone: plain http goes nowhere.
+        info.Environment["http_proxy"] = "http://127.0.0.1:9";
         for (int i = 0; i + 1 < environment.Length; i += 2) info.Environment[environment[i]] = environment[i + 1];
         process = Process.Start(info);
         process.OutputDataReceived += (s, e) => { if (e.Data != null) lock (lines) lines.Add(e.Data); };
