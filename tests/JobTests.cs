@@ -316,6 +316,7 @@ public class JobTests
         var name = "user" + System.Guid.NewGuid().ToString("N").Substring(0, 8);
         using (var run = new ProgramRun(data))
         {
+            run.ShowUntil(TinyCube);
             run.Send("click About");
             run.ShowUntil("LogInPanel");
             run.Send("click ToSignUp");
@@ -345,6 +346,7 @@ public class JobTests
         {
             run.Send("click About");
             run.ShowUntil("Username \"" + name + "\"");
+            run.WaitFor("{\"status\":\"success\"}", 15, 0);
             run.Send("click LogOut");
             run.ShowUntil("LogInPanel");
             run.Send("click ToSignUp");
