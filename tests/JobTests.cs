@@ -314,6 +314,14 @@ public class JobTests
     {
         var data = ProgramRun.NewDataPath();
         var name = "user" + System.Guid.NewGuid().ToString("N").Substring(0, 8);
+        Action<ProgramRun> resetPassword = run =>
+        {
+            run.Send("click ForgotPassword");
+            run.Send("type Email " + name + "@example.org");
+            run.Send("click ResetPassword");
+            run.WaitFor("resetting password ...", 15, 0);
+            Assert.Contains("ResetPasswordPanel", run.ShowUntil(s => !s.Contains("Loading")));
+        };
         using (var run = new ProgramRun(data))
         {
             run.ShowUntil(TinyCube);
@@ -368,20 +376,12 @@ public class JobTests
             run.Send("click DeleteAccount");
             run.ShowUntil(s => s.Contains("SignUpPanel") && !s.Contains("Loading"));
             run.Send("click ToLogIn");
-            run.Send("click ForgotPassword");
-            run.Send("type Email " + name + "@example.org");
-            run.Send("click ResetPassword");
-            run.WaitFor("resetting password ...", 15, 0);
-            Assert.Contains("ResetPasswordPanel", run.ShowUntil(s => !s.Contains("Loading")));
+            resetPassword(run);
         }
         using (var run = new ProgramRun(data, "http_proxy", "http://127.0.0.1:9", "https_proxy", "http://127.0.0.1:9"))
         {
             run.Send("click About");
-            run.Send("click ForgotPassword");
-            run.Send("type Email " + name + "@example.org");
-            run.Send("click ResetPassword");
-            run.WaitFor("resetting password ...", 15, 0);
-            Assert.Contains("ResetPasswordPanel", run.ShowUntil(s => !s.Contains("Loading")));
+            resetPassword(run);
         }
     }
 
