@@ -511,7 +511,7 @@ public class InfoViewController : ViewController
 		// Update browser item
 		browserItemUpdated = false;
 		DownloadManager.OnRequestedDataResolved += new DownloadManager.RequestedDataResolved(BrowserItemUpdated);
-		DownloadManager.RequestData("https://library.example/browserItem/" + browserItem.id);
+		DownloadManager.RequestData(DownloadManager.BrowserItemURL + browserItem.id);
 		// Waits with no timeout; if no resolved url is this item's, this loop never ends.
 		while (!browserItemUpdated)
 			yield return null;
@@ -561,7 +561,7 @@ public class InfoViewController : ViewController
 	public void BrowserItemUpdated(string url)
 	{
 		// Check if this the completed response by checking the id
-		if (url == "https://library.example/browserItem/" + id)
+		if (url == DownloadManager.BrowserItemURL + id)
 		{
 			browserItemUpdated = true;
 			DownloadManager.OnRequestedDataResolved -= new DownloadManager.RequestedDataResolved(BrowserItemUpdated);

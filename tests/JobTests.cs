@@ -314,6 +314,14 @@ public class JobTests
     {
         var data = ProgramRun.NewDataPath();
         var name = "user" + System.Guid.NewGuid().ToString("N").Substring(0, 8);
+        Action<ProgramRun, string> signUp = (run, email) =>
+        {
+            run.Send("click ToSignUp");
+            run.Send("type Email " + email);
+            run.Send("type Username " + name);
+            run.Send("type Password first");
+            run.Send("click SignUp");
+        };
         Action<ProgramRun> resetPassword = run =>
         {
             run.Send("click ForgotPassword");
@@ -327,11 +335,7 @@ public class JobTests
             run.ShowUntil(TinyCube);
             run.Send("click About");
             run.ShowUntil("LogInPanel");
-            run.Send("click ToSignUp");
-            run.Send("type Email " + name + "@example.org");
-            run.Send("type Username " + name);
-            run.Send("type Password first");
-            run.Send("click SignUp");
+            signUp(run, name + "@example.org");
             run.ShowUntil("Username \"" + name + "\"");
             run.Send("click EditProfile");
             run.Send("type Bio Hello");
@@ -357,11 +361,7 @@ public class JobTests
             run.WaitFor("{\"status\":\"success\"}", 15, 0);
             run.Send("click LogOut");
             run.ShowUntil("LogInPanel");
-            run.Send("click ToSignUp");
-            run.Send("type Email other" + name + "@example.org");
-            run.Send("type Username " + name);
-            run.Send("type Password third");
-            run.Send("click SignUp");
+            signUp(run, "other" + name + "@example.org");
             run.WaitFor("duplicate_username", 15, 0);
             run.ShowUntil(s => s.Contains("SignUpPanel") && !s.Contains("Loading"));
             run.Send("click ToLogIn");
