@@ -723,9 +723,9 @@ public class AccountsManager : Singleton<AccountsManager>
 		char[] delimiterChars = { ',', ';' };
 
 		string[] cookie_strings = cookie_string.Replace(" ", string.Empty).Split(delimiterChars);
-		foreach (string _js in cookie_strings)
+		foreach (string cookie_pair in cookie_strings)
 		{
-			string[] tokens = _js.Split('=');
+			string[] tokens = cookie_pair.Split('=');
 			if (tokens.Length > 1)
 			{
 				cookie_dict[tokens[0]] = tokens[1];

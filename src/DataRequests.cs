@@ -23,8 +23,8 @@ public class DataRequests : ISerializationCallbackReceiver
     public void OnAfterDeserialize() {
         serverData = new Dictionary<string, string>();
 
-        int c = Math.Min(keys.Count, values.Count);
-        for(int i = 0; i < c; i++) {
+        int count = Math.Min(keys.Count, values.Count);
+        for(int i = 0; i < count; i++) {
             serverData.Add(keys[i], values[i]);
         }
     }

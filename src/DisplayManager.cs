@@ -22,26 +22,26 @@ public class DisplayManager : Singleton<DisplayManager>
         var screenWidth = 1280;
         var screenHeight = 800;
 
-        string[] _args = System.Environment.GetCommandLineArgs();
-        for (int i = 0; i < _args.Length; ++i)
+        string[] args = System.Environment.GetCommandLineArgs();
+        for (int i = 0; i < args.Length; ++i)
         {
-            if (_args[i] == "-screen-width" && (i + 1) < _args.Length)
+            if (args[i] == "-screen-width" && (i + 1) < args.Length)
             {
                 // A non-numeric value throws, skipping the remaining arguments and the
                 // SetResolution call.
-                screenWidth = int.Parse(_args[i + 1]);
+                screenWidth = int.Parse(args[i + 1]);
             }
-            if (_args[i] == "-screen-height" && (i + 1) < _args.Length)
+            if (args[i] == "-screen-height" && (i + 1) < args.Length)
             {
-                screenHeight = int.Parse(_args[i + 1]);
+                screenHeight = int.Parse(args[i + 1]);
             }
-            if (_args[i] == "-library-process-id" && (i + 1) < _args.Length)
+            if (args[i] == "-library-process-id" && (i + 1) < args.Length)
             {
-                libraryProcessID = int.Parse(_args[i + 1]);
+                libraryProcessID = int.Parse(args[i + 1]);
             }
-            if (_args[i] == "-library-port" && (i + 1) < _args.Length)
+            if (args[i] == "-library-port" && (i + 1) < args.Length)
             {
-                var port = int.Parse(_args[i + 1]);
+                var port = int.Parse(args[i + 1]);
                 LGRendererManager.SetPort(port);
             }
         }

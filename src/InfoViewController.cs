@@ -81,12 +81,12 @@ public class InfoViewController : ViewController
 		}
 
 		//Logic for pre-setting the info view strings
-		bool sacrifice = LayoutManager.IsTwoScreen(id);		
+		bool isTwoScreen = LayoutManager.IsTwoScreen(id);		
 
 		// Rich text strings for the settings panel: two screen content gets "Display 1" and "Best
 		// Available", otherwise "Display 2" and the configured size, e.g. "1920 x 1080".
-		monitorString = "<b>" + 1 + "</b>" + "    Select monitor" + "\n" + "      <b>Display " + (sacrifice ? "1" : "2") + "</b>";
-		resolutionString = "<b>" + (isWindows ? 1 : 2) + "</b>" + "    Screen resolution" + "\n" + "      <b>" + (sacrifice ? "Best Available" : (HoloPlay.Config.Instance.screenW.asInt + " x " + HoloPlay.Config.Instance.screenH.asInt )) + "</b>";
+		monitorString = "<b>" + 1 + "</b>" + "    Select monitor" + "\n" + "      <b>Display " + (isTwoScreen ? "1" : "2") + "</b>";
+		resolutionString = "<b>" + (isWindows ? 1 : 2) + "</b>" + "    Screen resolution" + "\n" + "      <b>" + (isTwoScreen ? "Best Available" : (HoloPlay.Config.Instance.screenW.asInt + " x " + HoloPlay.Config.Instance.screenH.asInt )) + "</b>";
 		// With an empty bestQuality the fallback closes and reopens the bold tag itself, giving
 		// "<b>Ultra</b> or <b>Fantastic</b>".
 		graphicsString = "<b>" + (isWindows ? 2 : 3) + "</b>" + "    Graphics quality" + "\n" + "      <b>" + 

@@ -326,13 +326,13 @@ public class LGRendererManager : Singleton<LGRendererManager>
             // queues them from the background thread; both hold the buffer's lock while they touch it.
             while (messageBuffer.Count > 0)
             {
-                string m;
+                string message;
                 lock (messageBuffer)
                 {
-                    m = messageBuffer[0];
+                    message = messageBuffer[0];
                     messageBuffer.RemoveAt(0);
                 }
-                EvaluateMessage(m);
+                EvaluateMessage(message);
             }
 
             yield return null;
@@ -455,19 +455,19 @@ public class LGRendererManager : Singleton<LGRendererManager>
             downloadableItem.Delete();
             downloadableItem.Download();
             yield return null;
-            var temp = new Texture2D(2, 2);
+            var rawImage = new Texture2D(2, 2);
             try
             {
-                ImageConversion.LoadImage(temp, File.ReadAllBytes(downloadableItem.GetPath(false)));
+                ImageConversion.LoadImage(rawImage, File.ReadAllBytes(downloadableItem.GetPath(false)));
                 Debug.Log("loaded image correctly");
             }
             catch
             {
-                DestroyImmediate(temp);
-                temp = null;
+                DestroyImmediate(rawImage);
+                rawImage = null;
             }
 
-            if (ValidateTexture(temp))
+            if (ValidateTexture(rawImage))
             {
                 // ClearPreview may have removed the key while this coroutine was yielding, and the
                 // result is then dropped.
@@ -475,7 +475,7 @@ public class LGRendererManager : Singleton<LGRendererManager>
                 {
                     // This replaces the cache entry only. The placeholder image handed out by
                     // GetImage is not swapped, so callers see the download on their next GetImage.
-                    texture = new LGTexture2D(temp);
+                    texture = new LGTexture2D(rawImage);
                     images[key] = texture;
                 }
             }

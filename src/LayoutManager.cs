@@ -119,15 +119,15 @@ public class LayoutManager : Singleton<LayoutManager>
 		EvaluateShouldRender();
 	}
 
-	void ConfigLoadResult(bool flashLoaded, bool filedLoaded)
+	void ConfigLoadResult(bool flashLoaded, bool fileLoaded)
 	{
-		StartCoroutine(DoConfigLoadResultErrorCheck(flashLoaded, filedLoaded));
+		StartCoroutine(DoConfigLoadResultErrorCheck(flashLoaded, fileLoaded));
 	}
 
-	IEnumerator DoConfigLoadResultErrorCheck(bool flashloaded, bool fileLoaded)
+	IEnumerator DoConfigLoadResultErrorCheck(bool flashLoaded, bool fileLoaded)
 	{
 		yield return null;
-		if (!fileLoaded && !flashloaded)
+		if (!fileLoaded && !flashLoaded)
 		{
 			if (DeviceManager.GetIsLookingGlassConnected())
 			{
@@ -175,7 +175,7 @@ public class LayoutManager : Singleton<LayoutManager>
 	/// cannot write a preview into a card built for an older list. Cards are only rebuilt here when
 	/// the list is null; otherwise the caller must call LayoutBrowserItems itself.
 	/// </summary>
-	void internalSetBrowserItemIDs(string[] newBrowsterItemIDs)
+	void internalSetBrowserItemIDs(string[] newBrowserItemIDs)
 	{
 		for (int i = 0; i < browserItemIDs.Length; i++)
 		{
@@ -190,14 +190,14 @@ public class LayoutManager : Singleton<LayoutManager>
 			}
 		}
 
-		if (newBrowsterItemIDs == null)
+		if (newBrowserItemIDs == null)
 		{
 			browserItemIDs = new string[0];
 			LayoutBrowserItems(null);
 		}
 		else
 		{
-			browserItemIDs = newBrowsterItemIDs;
+			browserItemIDs = newBrowserItemIDs;
 		}
 	}
 
