@@ -271,7 +271,6 @@ public class AccountsManager : Singleton<AccountsManager>
 				string cookieString = request.GetResponseHeader("Set-Cookie");
 				csrftoken = GetCookie(cookieString, "csrftoken");
 
-				ServerResponse serverResponse = ObjectifyServerResponse(request.downloadHandler.text);
 				if (IsLoggedIn())
 				{
 					LogIn(account.username, account.password);
@@ -580,7 +579,7 @@ public class AccountsManager : Singleton<AccountsManager>
 		if (!string.IsNullOrEmpty(picPath) && System.IO.File.Exists(picPath))
 		{
 			string newFileExtension = System.IO.Path.GetExtension(picPath);
-			string newFileName = string.Empty + GetUsername() + "_profile_pic" + System.IO.Path.GetExtension(picPath);
+			string newFileName = GetUsername() + "_profile_pic" + newFileExtension;
 			byte[] fileData = null;
 
 			if (System.IO.File.Exists(picPath))

@@ -222,7 +222,7 @@ public class LayoutManager : Singleton<LayoutManager>
 			var grid = scrollRect.content.GetComponentInChildren<GridLayoutGroup>();
 			if (grid != null)
 			{
-				int rows = Mathf.CeilToInt((float)browserItemIDs.Length / (float)grid.constraintCount);
+				int rows = Mathf.CeilToInt((float)browserItemIDs.Length / grid.constraintCount);
 				// Content height is a fixed 222 plus top padding plus every row and the gaps
 				// between rows; e.g. 10 items with constraintCount 4 give 3 rows, so 222 +
 				// padding.top + 3 * cellSize.y + 2 * spacing.y. With no items rows is 0 and the
@@ -1033,10 +1033,9 @@ public class LayoutManager : Singleton<LayoutManager>
 
 	public static void AddDownloadingItem(DownloadableItem downloadableItem, CardBridge downloadingCardBridge)
 	{
-		var cache = downloadableItem;
 		var list = new List<CardBridge>();
 		list.Add(downloadingCardBridge);
-		AddDownloadingItem(cache, list);
+		AddDownloadingItem(downloadableItem, list);
 	}
 
 	public static void AddDownloadingItem(DownloadableItem downloadableItem, List<CardBridge> downloadingCardBridges)

@@ -113,7 +113,7 @@ public static class Startup
 		Activate();
 
 		// The display's calibration loads once the scene is up, as the device SDK's own component would.
-		var calibration = HoloPlay.Config.Instance;
+		_ = HoloPlay.Config.Instance;
 	}
 
 	static CardBridge BuildCard(Transform parent, string name, bool details)
