@@ -61,8 +61,8 @@ public class DeviceManager : Singleton<DeviceManager>
     }
 
     public static bool GetIsInternetConnected() {
-        if(Singleton<DeviceManager>.instance != null) {
-            return Singleton<DeviceManager>.instance.EvaluateInternetStatusConnected(Singleton<DeviceManager>.instance.internetReachabilityVerifier.status);
+        if(instance != null) {
+            return instance.EvaluateInternetStatusConnected(instance.internetReachabilityVerifier.status);
         }
         return false;
     }

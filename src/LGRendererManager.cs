@@ -153,8 +153,8 @@ public class LGRendererManager : Singleton<LGRendererManager>
     private static void SendCommand(string command)
     {
         // Static entry points do nothing while no instance exists.
-        if (Singleton<LGRendererManager>.instance)
-            Singleton<LGRendererManager>.instance.internalSendCommand(command);
+        if (instance)
+            instance.internalSendCommand(command);
     }
 
     private void internalSendCommand(string command)
@@ -197,8 +197,8 @@ public class LGRendererManager : Singleton<LGRendererManager>
 
     public static void LaunchRenderer(int newPort = -1)
     {
-        if (Singleton<LGRendererManager>.instance)
-            Singleton<LGRendererManager>.instance.internalLaunchRenderer(newPort);
+        if (instance)
+            instance.internalLaunchRenderer(newPort);
     }
 
     private void internalLaunchRenderer(int newPort)
@@ -243,8 +243,8 @@ public class LGRendererManager : Singleton<LGRendererManager>
 
     public static void SetPort(int newPort)
     {
-        if (Singleton<LGRendererManager>.instance)
-            Singleton<LGRendererManager>.instance.internalSetPort(newPort);
+        if (instance)
+            instance.internalSetPort(newPort);
     }
 
     private void internalSetPort(int newPort)
@@ -391,11 +391,11 @@ public class LGRendererManager : Singleton<LGRendererManager>
 
             // The streamed data only fills this returned copy. The download writes the file to
             // disk and then fills the cache.
-            if (Singleton<LGRendererManager>.instance)
-                Singleton<LGRendererManager>.instance.StreamTexture(image, downloadableItem);
+            if (instance)
+                instance.StreamTexture(image, downloadableItem);
 
-            if (Singleton<LGRendererManager>.instance)
-                Singleton<LGRendererManager>.instance.DownloadTexture(image, downloadableItem);
+            if (instance)
+                instance.DownloadTexture(image, downloadableItem);
 
         }
 
